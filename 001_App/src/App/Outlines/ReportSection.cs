@@ -1,0 +1,15 @@
+namespace App.Outlines;
+
+internal sealed class ReportSection
+{
+    public string Name { get; set; } = string.Empty;
+
+    public string Code { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Each section gets its own layout, never a shared one.
+    /// </summary>
+    public PageLayout Layout { get; set; } = new PageLayout();
+
+    public s Style { get; set; }
+}
