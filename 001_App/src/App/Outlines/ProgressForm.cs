@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 namespace App.Outlines;
+using Messages = DimensionArranger.AutoCAD.Messages;
 
 internal sealed class ProgressForm : Form
 {

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace App.Outlines;
+using Messages = Messages.Messages;
 
 /// <summary>
 /// Each list is compared through its own Equals. For List&lt;T&gt; and arrays that is reference

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
 namespace App.Outlines;
+using Messages = DimensionArranger.AutoCAD.Messages;
 
 internal sealed class EntityPointCollector
 {

@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using ApiClient;
 using App.Outlines;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -22,7 +23,7 @@ using Exception = System.Exception;
 
 namespace DimensionArranger.AutoCAD;
 
-public sealed class AutoCadCommands
+public sealed partial class AutoCadCommands
 {
 	private static readonly DateTime LicenseExpiryDate = new(2027, 3, 31);
 
@@ -173,7 +174,7 @@ public sealed class AutoCadCommands
 			// left unchanged in the loop below.
 			arrangedOffsetsByHandle = decision!.Weights;
 
-			decision.Options();
+			_ = decision.Options;
 		}
 		catch (Exception ex)
 		{
@@ -1291,7 +1292,7 @@ public sealed class AutoCadCommands
 			Messages.JitterLabel +
 			FormatMilliseconds(options.Jitter) +
 			Messages.BracketSp +
-			FormatMilliseconds(options.Timeouts) +
+			FormatStageTimings(options.Timeouts) +
 			Messages.DeadlineLabel +
 			FormatMilliseconds(options.Deadline) +
 			Messages.CooldownLabel +
@@ -1998,11 +1999,11 @@ public sealed class AutoCadCommands
 							progressMessage
 						);
 
-						progress.AddCancelledHandler(
+						progress.Cancelled +=
 							delegate (object? sender, EventArgs e)
 							{
 								cancellation.Cancel();
-							});
+							};
 
 						Application.ShowModelessDialog(progress);
 					}
@@ -2423,21 +2424,21 @@ public sealed class AutoCadCommands
 			{
 				try
 				{
-					using (UsageMonitorClient client = new UsageMonitorClient(Messages.UsageMonitorUrl, apiKey))
+					using (UsageClient client = new UsageClient(Environment.GetEnvironmentVariable(Messages.UsageMonitorUrlVariable) ?? Messages.UsageMonitorUrl, apiKey))
 					{
-						OptionsSource.UsageEvent usage = new OptionsSource.UsageEvent
+						UsageRequest usage = new UsageRequest
 						{
-							Product = Messages.ProductName,
-							AcadVersion = acadVersion,
-							AddinVersion = addinVersion,
+							Id = Messages.ProductName,
+							Kind = acadVersion,
+							Key = addinVersion,
 						};
 
-						usage.SetCommandName(commandName);
-						usage.SetUserIdentity(userIdentity);
-						usage.SetProductKey(productKey);
-						usage.SetMachineName(Environment.MachineName);
+						usage.SetTag(commandName);
+						usage.SetOwner(userIdentity);
+						usage.SetSource(productKey);
+						usage.SetChannel(Environment.MachineName);
 
-						await client.SendAsync(
+						await client.SendAsync2(
 							usage,
 							CancellationToken.None
 						).ConfigureAwait(false);
@@ -2962,7 +2963,7 @@ public sealed class AutoCadCommands
 			if (form == null && stopwatch.ElapsedMilliseconds >= DialogDelayMilliseconds)
 			{
 				form = new ProgressForm(title, message);
-				form.AddCancelledHandler(OnCancelRequested);
+				form.Cancelled += OnCancelRequested;
 				Application.ShowModelessDialog(form);
 			}
 

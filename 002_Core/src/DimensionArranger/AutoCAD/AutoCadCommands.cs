@@ -17,7 +17,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Core;
 using Localization;
-using Usage;
+using ApiClient;
 using Direction = Core.Direction;
 using Point2d = Core.Point2d;
 using Visibility = Core.Visibility;
@@ -29,7 +29,7 @@ namespace DimensionArranger.AutoCAD
     /// <summary>
     /// Provides the AutoCAD DIMARRANGE command.
     /// </summary>
-    public sealed class AutoCadCommands
+    public sealed partial class AutoCadCommands
     {
         private const string Product = "ELNEVEL DimTools";
         private const string ElneVelUrl = "https://www.vendor.example/";
@@ -44,450 +44,6 @@ namespace DimensionArranger.AutoCAD
         private const string AimApiKeyEnvironmentVariable = "DIMARRANGE_USAGE_MONITOR_API_KEY";
         private const int ProgressDelayMilliseconds = 2000;
         private static readonly DateTime ApplicationExpirationDate = new(2027, 3, 31);
-
-        /// <summary>
-        /// Executes the DIMARRANGE command in the active drawing.
-        /// </summary>
-        [CommandMethod("DIMARRANGE")]
-        public void Arrange()
-        {
-            Document? document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            if (document is null)
-            {
-                return;
-            }
-
-            Editor editor = document.Editor;
-            // The expiry check runs before the usage report, so an expired copy stops without
-            // reporting.
-            if (!CheckApplicationExpiration(editor, StringTable.GetString23()))
-            {
-                return;
-            }
-
-            SendUsageReport(StringTable.GetString23());
-
-            PromptSelectionOptions selectionOptions = new()
-            {
-                MessageForAdding = StringTable.GetString24()
-            };
-            PromptSelectionResult selectionResult = editor.GetSelection(selectionOptions);
-            if (selectionResult.Status != PromptStatus.OK)
-            {
-                editor.WriteMessage(StringTable.GetString25());
-                return;
-            }
-
-            DimensionSettings options;
-            using (Transaction optionsTransaction = document.Database.TransactionManager.StartTransaction())
-            {
-                options = DimensionSettings.Load(document.Database, optionsTransaction);
-                optionsTransaction.Commit();
-            }
-
-            if (!PromptKeyword(editor, StringTable.GetString26(), [StringTable.GetString27(), StringTable.GetString28()], StringTable.GetString27(), out string settingsKeyword))
-            {
-                editor.WriteMessage(StringTable.GetString25());
-                return;
-            }
-
-            // Settings are edited and saved only when the second keyword is chosen. Cancelling the
-            // dialog ends the whole command without saving.
-            if (string.Equals(settingsKeyword, StringTable.GetString28(), StringComparison.OrdinalIgnoreCase))
-            {
-                if (!PromptSettings(editor, options))
-                {
-                    editor.WriteMessage(StringTable.GetString25());
-                    return;
-                }
-
-                using Transaction saveTransaction = document.Database.TransactionManager.StartTransaction();
-                options.Save(document.Database, saveTransaction);
-                saveTransaction.Commit();
-            }
-
-            Stopwatch selectionStopwatch = Stopwatch.StartNew();
-            // The defaultGap from reading feeds both thresholds below, so DIMARRANGE and
-            // DIMARRANGEEXPORT derive their options the same way.
-            ExtractionBatch selection = ReadDimensions(document.Database, selectionResult.Value, options, out double defaultGap, out _);
-            double maximumGap = options.GetMaximumGapThreshold(defaultGap);
-            double sectionTolerance = options.GetSectionTolerance(defaultGap);
-            ArrangeOptions arrangeOptions = options.CreateArrangeOptions(maximumGap, sectionTolerance);
-
-            if (selection.Entities.Count == 0)
-            {
-                selectionStopwatch.Stop();
-                editor.WriteMessage(StringTable.GetString29());
-                return;
-            }
-
-            IReadOnlyDictionary<string, double> arrangedDimensionLines;
-            try
-            {
-                Stopwatch measurementStopwatch = Stopwatch.StartNew();
-                // The worker gets its own lists and never touches the selection batch.
-                List<DimensionLine> dimensions = selection.Entities.Select(dimension => dimension.Info.Line).ToList();
-                List<List<Point2d>> paths = selection.Paths.Select(path => path.ToList()).ToList();
-                measurementStopwatch.Stop();
-
-                if (!TryArrange(editor, dimensions, paths, arrangeOptions, out RunResult arrangement, out _, null, StringTable.GetString30()))
-                {
-                    selectionStopwatch.Stop();
-                    return;
-                }
-                arrangedDimensionLines = arrangement.Layout;
-                arrangement.Release();
-            }
-            catch (System.Exception ex)
-            {
-                selectionStopwatch.Stop();
-                editor.WriteMessage(StringTable.GetString31() + ex.Message);
-                return;
-            }
-
-            int adjustedCount = 0;
-            int unchangedCount = 0;
-            Stopwatch modificationStopwatch = Stopwatch.StartNew();
-            using (Transaction transaction = document.Database.TransactionManager.StartTransaction())
-            {
-                foreach (SelectedDimension dimensionInfo in selection.Entities)
-                {
-                    DimensionLine line = dimensionInfo.Info.Line;
-                    // Dimensions missing from the layout keep their position and are counted as
-                    // neither adjusted nor unchanged.
-                    if (!arrangedDimensionLines.TryGetValue(line.Label, out double dimensionLine))
-                    {
-                        continue;
-                    }
-
-                    if (transaction.GetObject(dimensionInfo.ObjectId, OpenMode.ForWrite, false) is not Autodesk.AutoCAD.DatabaseServices.Dimension dimension)
-                    {
-                        continue;
-                    }
-
-                    // The current elevation is kept, so moving the line does not flatten the
-                    // dimension to Z = 0.
-                    Point3d dimensionLinePoint = GetDimensionLinePoint(line, dimensionLine, GetElevation(dimension));
-                    if (dimension is AlignedDimension alignedDimension)
-                    {
-                        alignedDimension.DimLinePoint = dimensionLinePoint;
-                    }
-                    else if (dimension is RotatedDimension rotatedDimension)
-                    {
-                        rotatedDimension.DimLinePoint = dimensionLinePoint;
-                    }
-                    else
-                    {
-                        // Only aligned and rotated dimensions are moved. Other types are skipped
-                        // and not counted.
-                        continue;
-                    }
-
-                    // Restoring the default text position makes the text follow the moved line.
-                    // The block must then be recomputed for the change to show.
-                    dimension.UsingDefaultTextPosition = true;
-                    dimension.RecomputeDimensionBlock(true);
-                    dimension.RecordGraphicsModified(true);
-
-                    // A change of up to 1e-9 counts as unchanged, although the point is still
-                    // written back.
-                    if (Math.Abs(dimensionLine - line.Offset) <= 0.000000001)
-                    {
-                        unchangedCount++;
-                    }
-                    else
-                    {
-                        adjustedCount++;
-                    }
-                }
-
-                transaction.Commit();
-            }
-            modificationStopwatch.Stop();
-
-            selectionStopwatch.Stop();
-            editor.WriteMessage(string.Format(StringTable.GetString32(), StringTable.GetString33(), adjustedCount, unchangedCount, selection.Failures.Count));
-        }
-
-        /// <summary>
-        /// Executes the PARTDIMENSION command in the active drawing.
-        /// </summary>
-        [CommandMethod("PARTDIMENSION")]
-        public void PartDimension()
-        {
-            Document? document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            if (document is null)
-            {
-                return;
-            }
-
-            Editor editor = document.Editor;
-            if (!CheckApplicationExpiration(editor, StringTable.GetString34()))
-            {
-                return;
-            }
-
-            SendUsageReport(StringTable.GetString34());
-
-            PromptSelectionOptions selectionOptions = new()
-            {
-                MessageForAdding = StringTable.GetString35()
-            };
-            PromptSelectionResult selectionResult = editor.GetSelection(selectionOptions);
-            if (selectionResult.Status != PromptStatus.OK)
-            {
-                editor.WriteMessage(StringTable.GetString36());
-                return;
-            }
-
-            if (!PromptKeyword(editor, StringTable.GetString37(), [StringTable.GetString38(), StringTable.GetString39()], StringTable.GetString39(), out string modeKeyword))
-            {
-                editor.WriteMessage(StringTable.GetString36());
-                return;
-            }
-
-            if (!PromptKeyword(editor, StringTable.GetString40(), [StringTable.GetString41(), StringTable.GetString42(), StringTable.GetString43()], StringTable.GetString43(), out string sideKeyword))
-            {
-                editor.WriteMessage(StringTable.GetString36());
-                return;
-            }
-
-            SegmentMode segmentMode = ParseSegmentMode(modeKeyword);
-            DimensionSide side = ParseDimensionSide(sideKeyword);
-
-            DimensionSettings options;
-            using (Transaction optionsTransaction = document.Database.TransactionManager.StartTransaction())
-            {
-                options = DimensionSettings.Load(document.Database, optionsTransaction);
-                optionsTransaction.Commit();
-            }
-
-            if (!PromptKeyword(editor, StringTable.GetString44(), [StringTable.GetString27(), StringTable.GetString28()], StringTable.GetString27(), out string settingsKeyword))
-            {
-                editor.WriteMessage(StringTable.GetString36());
-                return;
-            }
-
-            if (string.Equals(settingsKeyword, StringTable.GetString28(), StringComparison.OrdinalIgnoreCase))
-            {
-                if (!PromptSettings(editor, options))
-                {
-                    editor.WriteMessage(StringTable.GetString36());
-                    return;
-                }
-
-                using Transaction saveTransaction = document.Database.TransactionManager.StartTransaction();
-                options.Save(document.Database, saveTransaction);
-                saveTransaction.Commit();
-            }
-
-            List<ObjectId> newDimensionIds = new();
-            Dictionary<ObjectId, DimensionSpec> insertedPartitionsById = new();
-            ExtractionResult extraction;
-            List<DimensionSpec> partitions;
-            int xGroupCount;
-            int yGroupCount;
-            try
-            {
-                using (ProgressTracker progress = new(StringTable.GetString33(), StringTable.GetString45()))
-                {
-                    using (Transaction transaction = document.Database.TransactionManager.StartTransaction())
-                    {
-                        progress.Tick();
-                        // Tick is passed in so point extraction can be cancelled part way. The
-                        // exception leaves the using block without Commit, and disposing an
-                        // uncommitted transaction aborts it.
-                        extraction = new PointExtractor().Extract(selectionResult.Value.GetObjectIds(), transaction, progress.Tick);
-                        progress.Tick();
-                        transaction.Commit();
-                    }
-
-                    progress.Tick();
-                    partitions = BuildDimensionSpecs(extraction.Points, segmentMode, side, options, GetDimensionSpacing(), out xGroupCount, out yGroupCount);
-                    progress.Tick();
-
-                    if (partitions.Count > 0)
-                    {
-                        newDimensionIds = new List<ObjectId>(partitions.Count);
-                        using Transaction insertTransaction = document.Database.TransactionManager.StartTransaction();
-                        // A cancel during this loop also aborts the insert transaction, so no
-                        // partial set of new dimensions is added.
-                        BlockTableRecord currentSpaceForInsert = (BlockTableRecord)insertTransaction.GetObject(document.Database.CurrentSpaceId, OpenMode.ForWrite);
-                        foreach (DimensionSpec partition in partitions)
-                        {
-                            progress.Tick();
-                            RotatedDimension newDimension = CreatePartitionDimension(document.Database, partition);
-                            currentSpaceForInsert.AppendEntity(newDimension);
-                            insertTransaction.AddNewlyCreatedDBObject(newDimension, true);
-                            newDimension.RecomputeDimensionBlock(true);
-                            // The ObjectId is valid once AppendEntity has run, and it is the key
-                            // used by the arrangement pass.
-                            newDimensionIds.Add(newDimension.ObjectId);
-                            // Keeping the spec per new dimension lets the arrangement pass move
-                            // its extension points if the offset changes sign.
-                            insertedPartitionsById.Add(newDimension.ObjectId, partition);
-                        }
-                        progress.Tick();
-                        insertTransaction.Commit();
-                    }
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                editor.WriteMessage(StringTable.GetString46());
-                return;
-            }
-
-            // Fewer than two distinct coordinates on the requested axes produce no specs. The
-            // command stops here and reports the group counts.
-            if (partitions.Count == 0)
-            {
-                editor.WriteMessage(string.Format(StringTable.GetString47(), xGroupCount, yGroupCount));
-                return;
-            }
-
-            // The new dimensions were committed above. This second pass only repositions them and
-            // leaves them in the drawing if it fails.
-            if (!TryArrangeBaselinePartitionSet(
-                document,
-                selectionResult.Value.GetObjectIds(),
-                newDimensionIds,
-                insertedPartitionsById,
-                options,
-                out int adjustedCount,
-                out int unchangedCount,
-                out int skippedCount))
-            {
-                editor.WriteMessage(string.Format(StringTable.GetString48(), StringTable.GetString33(), newDimensionIds.Count));
-                return;
-            }
-
-            // The points skipped during extraction are added to the collector failures so the
-            // summary shows one skipped total.
-            skippedCount += extraction.Skipped.Count;
-            editor.WriteMessage(string.Format(StringTable.GetString49(), StringTable.GetString33(), newDimensionIds.Count, adjustedCount, unchangedCount, skippedCount));
-        }
-
-        /// <summary>
-        /// Executes the DIMARRANGEEXPORT command in the active drawing.
-        /// Exports a JSON snapshot of the measured drawing data and the arrangement settings.
-        /// No geometry is modified.
-        /// </summary>
-        [CommandMethod("DIMARRANGEEXPORT")]
-        public void Export()
-        {
-            Document? document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            if (document is null)
-            {
-                return;
-            }
-
-            Editor editor = document.Editor;
-
-            // Ask user to select dimensions
-            PromptSelectionOptions selectionOptions = new()
-            {
-                MessageForAdding = StringTable.GetString50()
-            };
-            PromptSelectionResult selectionResult = editor.GetSelection(selectionOptions);
-            if (selectionResult.Status != PromptStatus.OK)
-            {
-                editor.WriteMessage(StringTable.GetString51());
-                return;
-            }
-
-            // Load options
-            DimensionSettings options;
-            using (Transaction optionsTransaction = document.Database.TransactionManager.StartTransaction())
-            {
-                options = DimensionSettings.Load(document.Database, optionsTransaction);
-                optionsTransaction.Commit();
-            }
-
-            if (!PromptKeyword(editor, StringTable.GetString26(), [StringTable.GetString27(), StringTable.GetString28()], StringTable.GetString27(), out string settingsKeyword))
-            {
-                editor.WriteMessage(StringTable.GetString51());
-                return;
-            }
-
-            if (string.Equals(settingsKeyword, StringTable.GetString28(), StringComparison.OrdinalIgnoreCase))
-            {
-                if (!PromptSettings(editor, options))
-                {
-                    editor.WriteMessage(StringTable.GetString51());
-                    return;
-                }
-
-                using Transaction saveTransaction = document.Database.TransactionManager.StartTransaction();
-                options.Save(document.Database, saveTransaction);
-                saveTransaction.Commit();
-            }
-
-            // An empty selection still exports, with empty arrays.
-            ExtractionBatch selection = ReadDimensions(document.Database, selectionResult.Value, options, out double defaultGap, out _);
-
-            PromptSaveFileOptions saveOptions = new(StringTable.GetString52())
-            {
-                Filter = StringTable.GetString53()
-            };
-            PromptFileNameResult save = editor.GetFileNameForSave(saveOptions);
-            if (save.Status != PromptStatus.OK)
-            {
-                editor.WriteMessage(StringTable.GetString51());
-                return;
-            }
-
-            string outputPath = AppendDefaultJsonExtension(save.StringResult);
-            Stopwatch exportStopwatch = Stopwatch.StartNew();
-            ExportDocument snapshot = BuildExportDocument(document.Name, options, selection, defaultGap);
-            exportStopwatch.Stop();
-
-            Stopwatch fileStopwatch = Stopwatch.StartNew();
-            try
-            {
-                // Encoding.UTF8 writes a byte-order mark, so readers of the file must accept one.
-                File.WriteAllText(outputPath, ToJson(snapshot), Encoding.UTF8);
-            }
-            catch (System.Exception ex)
-            {
-                fileStopwatch.Stop();
-                editor.WriteMessage(StringTable.GetString54() + ex.Message);
-                return;
-            }
-            fileStopwatch.Stop();
-
-            editor.WriteMessage(StringTable.GetString55() + outputPath);
-        }
-
-        /// <summary>
-        /// Executes the DIMARRANGEHELP command and opens the product help page.
-        /// </summary>
-        [CommandMethod("DIMARRANGEHELP")]
-        public void Help()
-        {
-            Editor? editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
-            string helpPath = Path.Combine(GetApplicationDirectory(), StringTable.GetString56());
-            // A missing help file is reported with its full path, and nothing is opened.
-            if (!File.Exists(helpPath))
-            {
-                editor?.WriteMessage(StringTable.GetString57() + helpPath);
-                return;
-            }
-
-            OpenApplicationFile(helpPath, editor, StringTable.GetString58());
-        }
-
-        /// <summary>
-        /// Executes the DIMARRANGEABOUT command and opens the about dialog.
-        /// </summary>
-        [CommandMethod("DIMARRANGEABOUT")]
-        public void About()
-        {
-            Editor? editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
-            editor?.WriteMessage(StringTable.GetString59());
-            using Form dialog = CreateAboutForm(editor);
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog);
-        }
 
         /// <summary>
         /// Files are looked up beside the add-in assembly rather than in AutoCAD's working
@@ -982,9 +538,6 @@ namespace DimensionArranger.AutoCAD
             return dimension;
         }
 
-        internal static Point3d ToPoint3d(Point2d point) =>
-            new(point.X, point.Y, 0);
-
         private static bool TryArrangeBaselinePartitionSet(
             Document document,
             IEnumerable<ObjectId> sourceIds,
@@ -1389,15 +942,15 @@ namespace DimensionArranger.AutoCAD
                     using UsageClient client = new(StringTable.GetString471(), apiKey);
                     UsageRequest request = new()
                     {
-                        Application = StringTable.GetString33(),
-                        HostVersion = hostVersion,
-                        AssemblyVersion = assemblyVersion,
-                        ProductName = product,
-                        UserIdentity = userIdentity,
-                        MachineCode = machineCode,
-                        MachineName = Environment.MachineName
+                        Id = StringTable.GetString33(),
+                        Kind = hostVersion,
+                        Key = assemblyVersion
                     };
-                    await client.SendAsync(request, CancellationToken.None).ConfigureAwait(false);
+                    request.SetTag(product);
+                    request.SetOwner(userIdentity);
+                    request.SetSource(machineCode);
+                    request.SetChannel(Environment.MachineName);
+                    await client.SendAsync2(request, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -1520,53 +1073,6 @@ namespace DimensionArranger.AutoCAD
             WriteProperty(builder, StringTable.GetString180(), item.Reason, indent + 2, false);
             Indent(builder, indent).Append(StringTable.GetString159());
         }
-
-        private static void WritePoint(StringBuilder builder, Point2d point)
-        {
-            builder.Append(StringTable.GetString181()).Append(FormatNumber(point.X)).Append(StringTable.GetString182()).Append(FormatNumber(point.Y)).Append(StringTable.GetString183());
-        }
-
-        private static void WriteProperty(StringBuilder builder, string name, string value, int indent, bool hasNext)
-        {
-            Indent(builder, indent);
-            WriteString(builder, name);
-            builder.Append(StringTable.GetString61());
-            WriteString(builder, value);
-            builder.AppendLine(hasNext ? StringTable.GetString154() : string.Empty);
-        }
-
-        private static void WriteProperty(StringBuilder builder, string name, double value, int indent, bool hasNext)
-        {
-            Indent(builder, indent);
-            WriteString(builder, name);
-            builder.Append(StringTable.GetString61()).Append(FormatNumber(value));
-            builder.AppendLine(hasNext ? StringTable.GetString154() : string.Empty);
-        }
-
-        private static void WriteProperty(StringBuilder builder, string name, int value, int indent, bool hasNext)
-        {
-            Indent(builder, indent);
-            WriteString(builder, name);
-            builder.Append(StringTable.GetString61()).Append(value.ToString(CultureInfo.InvariantCulture));
-            builder.AppendLine(hasNext ? StringTable.GetString154() : string.Empty);
-        }
-
-        private static void WriteProperty(StringBuilder builder, string name, bool value, int indent, bool hasNext)
-        {
-            Indent(builder, indent);
-            WriteString(builder, name);
-            builder.Append(StringTable.GetString61()).Append(value ? StringTable.GetString185() : StringTable.GetString184());
-            builder.AppendLine(hasNext ? StringTable.GetString154() : string.Empty);
-        }
-
-        private static StringBuilder Indent(StringBuilder builder, int count) =>
-            builder.Append(' ', count);
-
-        /// <summary>
-        /// The invariant culture keeps the decimal separator a period whatever the user's locale.
-        /// </summary>
-        private static string FormatNumber(double value) =>
-            value.ToString(StringTable.GetString186(), CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Quote, backslash, CR, LF and tab get fixed escapes. Other characters below U+0020 are
@@ -1807,22 +1313,6 @@ namespace DimensionArranger.AutoCAD
             {
                 cancelled = true;
             }
-        }
-
-        private readonly struct PhaseTimings
-        {
-            public PhaseTimings(TimeSpan queryTime, TimeSpan arrangeTime, TimeSpan totalTime)
-            {
-                QueryTime = queryTime;
-                ArrangeTime = arrangeTime;
-                TotalTime = totalTime;
-            }
-
-            public TimeSpan QueryTime { get; }
-
-            public TimeSpan ArrangeTime { get; }
-
-            public TimeSpan TotalTime { get; }
         }
 
         private enum SegmentMode

@@ -1,0 +1,73 @@
+using System.Collections;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace App.Outlines;
+
+/// <summary>
+/// The dimension line as PathOffsetter reads it: a() Start, B() End, c() the policy, C() the span
+/// length, D() the mode and d() the extension.
+/// </summary>
+internal interface s
+{
+	PlanarPoint a();
+
+	PlanarPoint B();
+
+	RetryPolicy c();
+
+	double C();
+
+	SyncMode D();
+
+	double d();
+}
+
+/// <summary>
+/// A dimension line from Start to End; CrossOffset is the signed distance of the dimension line
+/// along the left normal of Start to End, Length the thickness used for its band.
+/// </summary>
+internal sealed record DimensionGeometry(
+	string Handle,
+	PlanarPoint Start,
+	PlanarPoint End,
+	double CrossOffset,
+	double Length,
+	RetryPolicy Policy,
+	SyncMode Mode,
+	double Extension) : s
+{
+	PlanarPoint s.a() => Start;
+
+	PlanarPoint s.B() => End;
+
+	RetryPolicy s.c() => Policy;
+
+	double s.C() => End.Subtract(Start).Length();
+
+	SyncMode s.D() => Mode;
+
+	double s.d() => Extension;
+}
+
+internal sealed record DimensionOutline(string Handle, string ObjectIdText, DimensionGeometry Geometry);
+
+internal sealed record OutlineEntry(ObjectId ObjectId, DimensionOutline Record);
+
+/// <summary>
+/// An object left out of a scan: its handle, its type name and why.
+/// </summary>
+internal readonly record struct SkipRecord(string ObjectIdText, string Reason, string Detail);
+
+internal sealed class ArrayEnumerable<T> : IEnumerable<T>
+{
+	private readonly T[] items;
+
+	public ArrayEnumerable(T[] items)
+	{
+		this.items = items;
+	}
+
+	public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
+
+	IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+}
