@@ -18,6 +18,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		private static readonly Dictionary<string, object> systemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
 		{
 			["DIMSCALE"] = 1.0,
+			["DIMLFAC"] = 1.0,
 			["LUNITS"] = (short)2,
 			["LTSCALE"] = 1.0,
 			["MEASUREMENT"] = (short)0,
@@ -83,7 +84,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		{
 			private readonly Form form;
 			private readonly Timer timer = new Timer { Interval = 50 };
-			private bool reading;
+			private bool busy;
 			private bool ended;
 
 			public DialogAnswerer(Form form)
@@ -100,34 +101,41 @@ namespace Autodesk.AutoCAD.ApplicationServices
 				timer.Dispose();
 			}
 
+			// A timer does not tick again while its handler runs, so the click is posted: the form's own
+			// handler may then open a message box, whose loop keeps this timer ticking to answer it.
 			private void Tick(object sender, EventArgs e)
 			{
-				if (reading || !form.Visible)
+				if (!form.Visible)
 					return;
 				Form nested = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal);
-				if (nested == null && form.DialogResult != DialogResult.None)
+				if (nested == null && (busy || form.DialogResult != DialogResult.None))
 					return;
 				SaveScreenshot(nested ?? form);
-				reading = true;
-				string line;
-				try
-				{
-					line = ended ? null : Input.ReadLine()?.Trim();
-				}
-				finally
-				{
-					reading = false;
-				}
-				if (line == null)
-					ended = true;
+				string line = ended ? null : Input.ReadLine()?.Trim();
+				ended = line == null;
 				if (nested != null)
 				{
+					string text = nested.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(nested) as string;
+					Console.Out.WriteLine("\n" + nested.Text + (text == null ? "" : ": " + text));
 					nested.DialogResult = Answer(line, DialogResult.Cancel);
 					return;
 				}
 				DialogResult result = Answer(line, DialogResult.None);
 				if (result == DialogResult.OK && form.AcceptButton != null)
-					form.AcceptButton.PerformClick();
+				{
+					busy = true;
+					form.BeginInvoke((Action)(() =>
+					{
+						try
+						{
+							form.AcceptButton.PerformClick();
+						}
+						finally
+						{
+							busy = false;
+						}
+					}));
+				}
 				else if (result != DialogResult.None)
 					form.DialogResult = result;
 			}

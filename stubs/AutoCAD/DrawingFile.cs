@@ -181,7 +181,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 		private static string NameOf(Database db, ObjectId id) => (db.Find(id) as SymbolTableRecord)?.Name ?? "";
 		private static string Hex(ObjectId id) => id.Handle.ToString();
-		private static string Esc(string text) => Uri.EscapeDataString(text ?? "");
+		/// <summary>%-escapes what would break a line into wrong tokens (UTF-8 bytes as %XX); read back with Uri.UnescapeDataString.</summary>
+		private static string Esc(string text)
+		{
+			var sb = new System.Text.StringBuilder();
+			foreach (char c in text ?? "")
+			{
+				if (c > ' ' && c < 127 && " %=|;:,#".IndexOf(c) < 0)
+					sb.Append(c);
+				else
+					foreach (byte b in System.Text.Encoding.UTF8.GetBytes(c.ToString()))
+						sb.Append('%').Append(b.ToString("X2"));
+			}
+			return sb.ToString();
+		}
 		private static string N(double value) => value.ToString("R", Inv);
 		private static string B(bool value) => value ? "true" : "false";
 		private static string P(Point3d p) => N(p.X) + "," + N(p.Y) + "," + N(p.Z);

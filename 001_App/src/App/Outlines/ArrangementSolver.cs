@@ -48,7 +48,7 @@ internal static class ArrangementSolver
 				break;
 			}
 			// The sign of the old offset keeps the side; an offset on the baseline takes the calculator's side.
-			double sigma = Math.Abs(dimension.CrossOffset) <= tolerance ? PathOffsetter.SideOfLine(frame, side) : -1;
+			double sigma = Math.Abs(dimension.CrossOffset) <= tolerance ? PathOffsetter.SideOfLine(frame, side) : Math.Sign(dimension.CrossOffset);
 			PlanarPoint outward = VectorExtensions.Scale(frame.a(), sigma);
 			PlanarPoint along = VectorExtensions.Perpendicular(outward);
 			double from = Math.Min(along.Dot(dimension.Start), along.Dot(dimension.End));

@@ -620,7 +620,7 @@ public sealed partial class AutoCadCommands
 			File.WriteAllText(
 				fileName,
 				CreateExportText(exportResult),
-				Encoding.UTF8);
+				new UTF8Encoding(false));
 		}
 		catch (Exception ex)
 		{

@@ -32,8 +32,8 @@ internal static class Messages
 	public const string PartStartPrompt = "\nCreate dimensions";
 	public const string ContinueKeyword = "Continue";
 	public const string SettingsKeyword = "Settings";
-	public const string PartMethodFirstKeyword = "Fan";
-	public const string PartMethodSecondKeyword = "Chain";
+	public const string PartMethodFirstKeyword = "Chain";
+	public const string PartMethodSecondKeyword = "Fan";
 	public const string PartSideFirstKeyword = "First";
 	public const string PartSideSecondKeyword = "Second";
 	public const string PartSideBothKeyword = "Both";
