@@ -19,12 +19,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		{
 			["DIMSCALE"] = 1.0,
 			["DIMLFAC"] = 1.0,
-			["LUNITS"] = (short)2,
-			["LTSCALE"] = 1.0,
-			["MEASUREMENT"] = (short)0,
-			["INSUNITS"] = (short)1,
-			["PRODUCT"] = "AutoCAD",
-			["ACADVER"] = "25.0s (LMS Tech)",
 			["_PKSER"] = "000-00000000",
 			["LOGINNAME"] = Environment.UserName,
 		};
@@ -55,7 +49,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		}
 
 		/// <summary>Writes the alert's text to the command line.</summary>
-		public static void ShowAlertDialog(string message) => Console.Out.WriteLine("\n" + message);
+		public static void ShowAlertDialog(string message) => Console.Out.Write("\n" + message);
 
 		public static void ShowModelessDialog(Form formToShow) => formToShow.Show();
 
@@ -86,6 +80,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 			private readonly Timer timer = new Timer { Interval = 50 };
 			private bool busy;
 			private bool ended;
+			private int closingTicks;
+			private int ticks;
 
 			public DialogAnswerer(Form form)
 			{
@@ -105,10 +101,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
 			// handler may then open a message box, whose loop keeps this timer ticking to answer it.
 			private void Tick(object sender, EventArgs e)
 			{
-				if (!form.Visible)
+				// With a screenshot asked for, the form first gets half a second to paint itself.
+				if (!form.Visible || (++ticks < 10 && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DIMARRANGE_SCREENSHOT"))))
 					return;
 				Form nested = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal);
-				if (nested == null && (busy || form.DialogResult != DialogResult.None))
+				// A result set on a form still shown is normally closing it; after a second it is taken as refused.
+				closingTicks = form.DialogResult == DialogResult.None ? 0 : closingTicks + 1;
+				if (nested == null && (busy || (closingTicks > 0 && closingTicks < 20)))
 					return;
 				SaveScreenshot(nested ?? form);
 				string line = ended ? null : Input.ReadLine()?.Trim();
@@ -116,7 +115,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 				if (nested != null)
 				{
 					string text = nested.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(nested) as string;
-					Console.Out.WriteLine("\n" + nested.Text + (text == null ? "" : ": " + text));
+					Console.Out.Write("\n" + nested.Text + (text == null ? "" : ": " + text));
 					nested.DialogResult = Answer(line, DialogResult.Cancel);
 					return;
 				}
@@ -157,9 +156,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
 					return;
 				try
 				{
-					using (var bitmap = new Bitmap(Math.Max(1, shown.Width), Math.Max(1, shown.Height)))
+					using (var bitmap = new Bitmap(Math.Max(1, shown.ClientSize.Width), Math.Max(1, shown.ClientSize.Height)))
 					{
-						shown.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+						// Mono's DrawToBitmap paints only the form's background, so the screen itself is copied.
+						shown.Refresh();
+						System.Windows.Forms.Application.DoEvents();
+						using (Graphics graphics = Graphics.FromImage(bitmap))
+							graphics.CopyFromScreen(shown.PointToScreen(Point.Empty), Point.Empty, bitmap.Size);
 						bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
 					}
 				}

@@ -106,11 +106,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
 				field.SetValue(this, field.GetValue(snapshot));
 		}
 
-		private static IEnumerable<FieldInfo> Fields(Type type)
+		private static readonly Dictionary<Type, FieldInfo[]> fieldsByType = new Dictionary<Type, FieldInfo[]>();
+
+		private static FieldInfo[] Fields(Type type)
 		{
-			for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
-				foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					yield return field;
+			lock (fieldsByType)
+			{
+				if (!fieldsByType.TryGetValue(type, out FieldInfo[] fields))
+				{
+					var all = new List<FieldInfo>();
+					for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+						all.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+					fieldsByType[type] = fields = all.ToArray();
+				}
+				return fields;
+			}
 		}
 	}
 

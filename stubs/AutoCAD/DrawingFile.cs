@@ -28,8 +28,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	LWPOLYLINE closed=B elevation=Z vertices=x,y,bulge;x,y,bulge;...
 	POLYLINE2D closed=B      followed by   VERTEX2D handle=H position=P bulge=B   lines
 	POLYLINE3D closed=B      followed by   VERTEX3D handle=H position=P           lines
-	ALIGNEDDIM xline1=P xline2=P dimline=P [rotation=A] style=N text=T [textpos=P] [dimgap= dimasz= dimlfac= dimtxt= dimexe= dimexo= dimtih= dimtoh= dimtad=]
-	ROTDIM     the same keys; rotation=A is the measuring direction
+	ALIGNEDDIM xline1=P xline2=P dimline=P style=N text=T [textpos=P] [dimgap= dimasz= dimlfac= dimtxt= dimexe= dimexo= dimtih= dimtoh= dimtad=]
+	ROTDIM rotation=A and the same keys; rotation is the measuring direction
 	INSERT block=N position=P rotation=A scale=x,y,z
 	HATCH elevation=Z pattern=N gradient=B   followed by   LOOP type=T polyline=x,y,bulge;...   or   LOOP type=T edges=L:x1,y1,x2,y2;A:cx,cy,r,start,end,cw;...
 	SOLID | TRACE | FACE p0=P p1=P p2=P p3=P

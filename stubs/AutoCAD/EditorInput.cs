@@ -131,7 +131,7 @@ namespace Autodesk.AutoCAD.EditorInput
 		}
 	}
 
-	/// <summary>Reads prompt answers from Application.Input and shows them after the prompt, as a command line does.</summary>
+	/// <summary>Reads prompt answers from Application.Input and shows them after the prompt (the next message starts its own line).</summary>
 	internal static class CommandLine
 	{
 		public const string CancelAnswer = "*Cancel*";
@@ -143,7 +143,8 @@ namespace Autodesk.AutoCAD.EditorInput
 			string trimmed = message.TrimEnd();
 			Console.Out.Write(trimmed.EndsWith(":", StringComparison.Ordinal) ? message : trimmed + ": ");
 			string answer = Application.Input.ReadLine();
-			Console.Out.WriteLine(answer ?? CancelAnswer);
+			if (Application.Input != Console.In || Console.IsInputRedirected)
+				Console.Out.Write(answer ?? CancelAnswer);
 			return answer == null || answer.Trim() == CancelAnswer ? null : answer;
 		}
 	}

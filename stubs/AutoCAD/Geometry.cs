@@ -57,17 +57,17 @@ namespace Autodesk.AutoCAD.Geometry
 
 		public static Matrix3d operator *(Matrix3d a, Matrix3d b) => Multiply(a, b);
 
-		public static Matrix3d Displacement(double dx, double dy, double dz) =>
+		internal static Matrix3d Displacement(double dx, double dy, double dz) =>
 			new Matrix3d(new double[] { 1, 0, 0, dx, 0, 1, 0, dy, 0, 0, 1, dz, 0, 0, 0, 1 });
 
 		/// <summary>Rotation about the Z axis through the origin.</summary>
-		public static Matrix3d RotationZ(double angle)
+		internal static Matrix3d RotationZ(double angle)
 		{
 			double c = Math.Cos(angle), s = Math.Sin(angle);
 			return new Matrix3d(new double[] { c, -s, 0, 0, s, c, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 		}
 
-		public static Matrix3d Scaling(double sx, double sy, double sz) =>
+		internal static Matrix3d Scaling(double sx, double sy, double sz) =>
 			new Matrix3d(new double[] { sx, 0, 0, 0, 0, sy, 0, 0, 0, 0, sz, 0, 0, 0, 0, 1 });
 
 		private static Matrix3d Multiply(Matrix3d a, Matrix3d b)
