@@ -141,7 +141,7 @@ namespace Autodesk.AutoCAD.EditorInput
 		{
 			message = message ?? "";
 			string trimmed = message.TrimEnd();
-			Console.Out.Write(trimmed.EndsWith(":", StringComparison.Ordinal) ? message : trimmed + ": ");
+			Console.Out.Write((message.StartsWith("\n", StringComparison.Ordinal) ? "" : "\n") + (trimmed.EndsWith(":", StringComparison.Ordinal) ? message : trimmed + ": "));
 			string answer = Application.Input.ReadLine();
 			if (Application.Input != Console.In || Console.IsInputRedirected)
 				Console.Out.Write(answer ?? CancelAnswer);
