@@ -18,11 +18,14 @@ public class ExportTests
 
 	private static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
-	// The framework's JSON reader refuses a byte order mark but lets a trailing comma pass: that is checked apart.
+	// The file starts with a byte order mark, which the framework's JSON reader refuses, so it reads
+	// from after it; the reader lets a trailing comma pass: that is checked apart.
 	private static XElement Parse(string path)
 	{
+		byte[] bytes = File.ReadAllBytes(path);
+		Assert.Equal(Encoding.UTF8.GetPreamble(), bytes.Take(3));
 		Assert.DoesNotMatch(@",\s*[\]}]", File.ReadAllText(path));
-		return XElement.Load(JsonReaderWriterFactory.CreateJsonReader(File.ReadAllBytes(path), XmlDictionaryReaderQuotas.Max));
+		return XElement.Load(JsonReaderWriterFactory.CreateJsonReader(bytes, 3, bytes.Length - 3, XmlDictionaryReaderQuotas.Max));
 	}
 
 	// Two dimensions over the rectangle (four lines, four point groups); a selection holding nothing to export

@@ -13,8 +13,8 @@ public class SolverTests
 	private static ArrangedDimensionCalculator Calculator(double baseSpacing = 10) =>
 		new() { BaseSpacing = baseSpacing, PointSpacing = 10 };
 
-	private static DimensionGeometry Dimension(string handle, double x0, double y0, double x1, double y1, double offset) =>
-		new(handle, new PlanarPoint(x0, y0), new PlanarPoint(x1, y1), offset, 0.1, RetryPolicy.Disabled, SyncMode.Manual, 0.0);
+	private static DimensionGeometry Dimension(string handle, double x0, double y0, double x1, double y1, double offset, RetryPolicy policy = RetryPolicy.Disabled) =>
+		new(handle, new PlanarPoint(x0, y0), new PlanarPoint(x1, y1), offset, 0.1, policy, SyncMode.Manual, 0.0);
 
 	private static Dictionary<string, double> Solve(List<DimensionGeometry> dimensions, CancellationToken token = default) =>
 		ArrangementSolver.Solve(dimensions, Rectangle, Calculator(), token).Weights;
@@ -43,6 +43,16 @@ public class SolverTests
 	public void KeepsTheSideOfAPositiveOffset(double x0, double y0, double x1, double y1)
 	{
 		Assert.Equal(10, Solve([Dimension("D", x0, y0, x1, y1, 3)])["D"], 9);
+	}
+
+	// Other directions compare dimension-line outlines alone: a row that shares an end point with a
+	// slanted dimension (horizontal text, so its outline reaches back over that point) is still placed.
+	[Fact]
+	public void PlacesARowThatSharesAnEndPointWithASlantedDimension()
+	{
+		Dictionary<string, double> offsets = Solve([Dimension("T", 0, 50, 100, 50, 1), Dimension("S", 100, 50, 160, 0, 5, RetryPolicy.Enabled)]);
+		Assert.Equal(10, offsets["T"], 9);
+		Assert.True(offsets.ContainsKey("S"));
 	}
 
 	[Fact]

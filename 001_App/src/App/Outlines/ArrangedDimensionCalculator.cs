@@ -13,14 +13,14 @@ internal interface U
 }
 
 /// <summary>
-/// The parameters of one arrangement. The solver reads BaseSpacing, PointSpacing, Tolerance,
-/// IterationLimit, TimeLimit (milliseconds) and Sync; the export writes them all.
+/// The parameters of one arrangement. The solver reads BaseSpacing, PointSpacing, Tolerance and
+/// Sync; the export writes them all.
 /// </summary>
 internal sealed class ArrangedDimensionCalculator : U
 {
 	public ExportKind Strategy { get; set; }
 
-	public RetryPolicy Policy { get; set; }
+	public RetryPolicy Policy { get; }
 
 	public double BaseSpacing { get; set; }
 
@@ -28,27 +28,27 @@ internal sealed class ArrangedDimensionCalculator : U
 
 	public double Tolerance { get; set; }
 
-	public double MinimumGap { get; set; }
+	public double MinimumGap { get; }
 
-	public double MaximumGap { get; set; }
+	public double MaximumGap { get; }
 
-	public int StepCount { get; set; }
+	public int StepCount { get; }
 
-	public int IterationLimit { get; set; }
+	public int IterationLimit { get; }
 
-	public double TextClearance { get; set; }
+	public double TextClearance { get; }
 
-	public double ArrowClearance { get; set; }
+	public double ArrowClearance { get; }
 
-	public double Weight { get; set; }
+	public double Weight { get; }
 
 	public WriteMode Ordering { get; set; }
 
-	public double TimeLimit { get; set; }
+	public double TimeLimit { get; }
 
 	public ScanMode Sync { get; set; }
 
-	public double LengthRatio { get; set; }
+	public double LengthRatio { get; }
 
 	ScanMode U.a()
 	{

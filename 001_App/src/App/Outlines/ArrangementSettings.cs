@@ -146,9 +146,6 @@ internal sealed class ArrangementSettings : OptionsSource
 		return PointSpacing * blockScale;
 	}
 
-	/// <summary>
-	/// The limits stay zero: the solver then allows one step per dimension and no time limit.
-	/// </summary>
 	public ArrangedDimensionCalculator CreateCalculator(double baseSpacing, double pointSpacing)
 	{
 		return new ArrangedDimensionCalculator
@@ -156,7 +153,7 @@ internal sealed class ArrangementSettings : OptionsSource
 			Strategy = Kind,
 			BaseSpacing = baseSpacing,
 			PointSpacing = pointSpacing,
-			Tolerance = Math.Max(Tolerance, Tolerances.Epsilon),
+			Tolerance = Tolerance,
 			Ordering = WriteMode,
 			Sync = Orientation
 		};

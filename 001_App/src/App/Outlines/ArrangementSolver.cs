@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
@@ -10,7 +9,8 @@ namespace App.Outlines
 /// <summary>
 /// Places each dimension line in rows outside the geometry. A dimension keeps its side, its first
 /// row lies PointSpacing beyond the geometry in its strip, and parallel dimensions whose spans
-/// overlap stay BaseSpacing apart. The result maps each handle to its offset along the left normal.
+/// overlap stay BaseSpacing apart. A dimension of another direction moves its row on while its
+/// dimension-line outline meets theirs. The result maps each handle to its offset along the left normal.
 /// </summary>
 internal static class ArrangementSolver
 {
@@ -22,15 +22,11 @@ internal static class ArrangementSolver
 		{
 			throw new ArgumentOutOfRangeException(nameof(calculator));
 		}
-		// A NaN spacing would otherwise pass Clamp unchanged.
-		double clear = ArgumentChecks.Clamp(double.IsNaN(calculator.PointSpacing) ? 0.0 : calculator.PointSpacing, 0.0, Tolerances.MaxSize);
+		double clear = ArgumentChecks.Clamp(calculator.PointSpacing, 0.0, Tolerances.MaxSize);
 		double tolerance = calculator.Tolerance > 0.0 ? calculator.Tolerance : Tolerances.Epsilon;
-		int limit = calculator.IterationLimit > 0 ? calculator.IterationLimit : dimensions.Count;
 		ScanMode side = ((U)calculator).a();
-		Stopwatch clock = Stopwatch.StartNew();
 		Dictionary<string, double> weights = new Dictionary<string, double>();
 		List<(PlanarPoint Out, double From, double To, double Level, Models.Rect Box)> placed = new();
-		int bumps = 0;
 		// Short spans go first so they sit nearest the geometry; the handle makes the order stable.
 		var ordered = dimensions
 			.Where(dimension => new[] { dimension.Start.X, dimension.Start.Y, dimension.End.X, dimension.End.Y, dimension.CrossOffset }.All(ArgumentChecks.IsFinite)
@@ -42,11 +38,6 @@ internal static class ArrangementSolver
 		foreach (var (dimension, frame) in ordered)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
-			// The time limit is a soft deadline in milliseconds: the dimensions placed so far are returned.
-			if (calculator.TimeLimit > 0 && clock.Elapsed.TotalMilliseconds > calculator.TimeLimit)
-			{
-				break;
-			}
 			// The sign of the old offset keeps the side; an offset on the baseline takes the calculator's side.
 			double sigma = Math.Abs(dimension.CrossOffset) <= tolerance ? PathOffsetter.SideOfLine(frame, side) : Math.Sign(dimension.CrossOffset);
 			PlanarPoint outward = VectorExtensions.Scale(frame.a(), sigma);
@@ -57,8 +48,6 @@ internal static class ArrangementSolver
 			double level = Math.Max(Math.Max(origin, outward.Dot(dimension.End)), MaxLevelInStrip(pointGroups, outward, along, from, to)) + clear;
 			double offset;
 			Models.Rect box;
-			int tries = 0;
-			bool free;
 			while (true)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
@@ -67,8 +56,8 @@ internal static class ArrangementSolver
 				double next = double.NegativeInfinity;
 				foreach (var other in placed)
 				{
-					// Parallel rows compare levels; other directions compare outlines. A crossing
-					// outline moves the row one step.
+					// Parallel rows compare levels; other directions compare dimension-line outlines.
+					// A crossing outline moves the row one step.
 					bool parallel = other.Out.Dot(outward) >= 1.0 - 1e-09;
 					if (parallel
 						? Math.Min(to, other.To) - Math.Max(from, other.From) > tolerance && Math.Abs(other.Level - level) < step - tolerance
@@ -77,24 +66,17 @@ internal static class ArrangementSolver
 						next = Math.Max(next, (parallel ? other.Level : level) + step);
 					}
 				}
-				free = double.IsNegativeInfinity(next);
-				if (free || tries == limit)
+				if (double.IsNegativeInfinity(next))
 				{
 					break;
 				}
 				level = next;
-				tries++;
-			}
-			bumps += tries;
-			if (!free)
-			{
-				continue;
 			}
 			// An unmoved dimension gets its old offset back exactly, so a rerun changes nothing.
 			weights[dimension.Handle] = Math.Abs(offset - dimension.CrossOffset) <= 1e-09 ? dimension.CrossOffset : offset;
 			placed.Add((outward, from, to, level, box));
 		}
-		return new RetryPlan(weights, new ResilienceOptions(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, bumps));
+		return new RetryPlan(weights, new ResilienceOptions(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, 0));
 	}
 
 	/// <summary>
@@ -136,12 +118,13 @@ internal static class ArrangementSolver
 	}
 
 	/// <summary>
-	/// Bounds the dimension line's outline and its extension lines at the given offset.
+	/// Bounds the dimension line's outline at the given offset. The extension lines are left out:
+	/// they start on the geometry, so no row could take them clear of another dimension.
 	/// </summary>
 	private static Models.Rect BoxOf(DimensionGeometry dimension, Frame frame, double offset)
 	{
 		Models.Rect box = new Models.Rect(false);
-		foreach (PlanarPoint point in PathOffsetter.Inflate(dimension, frame, offset).Concat(PathOffsetter.BuildOffsetLines(dimension, frame, offset).SelectMany(quad => quad)))
+		foreach (PlanarPoint point in PathOffsetter.Inflate(dimension, frame, offset))
 		{
 			box.Left = Math.Min(box.Left, point.X);
 			box.Top = Math.Min(box.Top, point.Y);

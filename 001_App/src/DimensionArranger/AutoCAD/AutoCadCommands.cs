@@ -620,7 +620,7 @@ public sealed partial class AutoCadCommands
 			File.WriteAllText(
 				fileName,
 				CreateExportText(exportResult),
-				new UTF8Encoding(false));
+				Encoding.UTF8);
 		}
 		catch (Exception ex)
 		{
