@@ -1,6 +1,5 @@
 // Stand-in for the AutoCAD .NET API: Autodesk.AutoCAD.ApplicationServices (documents, dialogs, system variables).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
@@ -33,19 +32,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 			Database db = DocumentManager.MdiActiveDocument?.Database;
 			if (name != null && db != null && db.SystemVariables.TryGetValue(name, out object drawingValue))
 				return drawingValue;
+			if (db?.Find(db.Dimstyle) is DimStyleTableRecord style && name?.ToUpperInvariant() is "DIMSCALE" or "DIMLFAC")
+				return name.ToUpperInvariant() == "DIMSCALE" ? style.Dimscale : style.Dimlfac;
 			if (name != null && systemVariables.TryGetValue(name, out object value))
 				return value;
 			throw new AcException("eInvalidInput");
-		}
-
-		/// <summary>Sets a variable of the active drawing when it has one, else of the application (a new name is added).</summary>
-		public static void SetSystemVariable(string name, object value)
-		{
-			Database db = DocumentManager.MdiActiveDocument?.Database;
-			if (db != null && db.SystemVariables.ContainsKey(name))
-				db.SystemVariables[name] = value;
-			else
-				systemVariables[name] = value;
 		}
 
 		/// <summary>Writes the alert's text to the command line.</summary>
@@ -174,12 +165,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		}
 	}
 
-	public sealed class DocumentCollection : IEnumerable<Document>
+	public sealed class DocumentCollection
 	{
-		private readonly List<Document> documents = new List<Document>();
-
 		public Document MdiActiveDocument { get; set; }
-		public int Count => documents.Count;
 
 		/// <summary>Reads a drawing file and makes it the active document (named by the path).</summary>
 		public Document Open(string fileName) => Add(DrawingFile.Read(fileName), fileName);
@@ -188,13 +176,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		public Document Add(Database database, string name)
 		{
 			var document = new Document(database, name);
-			documents.Add(document);
 			MdiActiveDocument = document;
 			return document;
 		}
-
-		public IEnumerator<Document> GetEnumerator() => documents.GetEnumerator();
-		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
 	public sealed class Document
@@ -221,6 +205,5 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 	{
 		public static void ShowAlertDialog(string message) => ApplicationServices.Application.ShowAlertDialog(message);
 		public static object GetSystemVariable(string name) => ApplicationServices.Application.GetSystemVariable(name);
-		public static void SetSystemVariable(string name, object value) => ApplicationServices.Application.SetSystemVariable(name, value);
 	}
 }

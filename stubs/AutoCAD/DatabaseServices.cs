@@ -13,18 +13,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	{
 		ForRead = 0,
 		ForWrite = 1,
-		ForNotify = 2,
 	}
 
-	public struct Handle : IEquatable<Handle>
+	public struct Handle
 	{
 		public Handle(long value) { Value = value; }
 		public long Value { get; }
-		public bool Equals(Handle other) => Value == other.Value;
-		public override bool Equals(object obj) => obj is Handle h && Equals(h);
-		public override int GetHashCode() => Value.GetHashCode();
-		public static bool operator ==(Handle a, Handle b) => a.Equals(b);
-		public static bool operator !=(Handle a, Handle b) => !a.Equals(b);
 		/// <summary>Upper-case hexadecimal, as AutoCAD shows handles.</summary>
 		public override string ToString() => Value.ToString("X");
 	}
@@ -41,7 +35,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public bool IsNull => database == null || handle == 0;
 		public Handle Handle => new Handle(handle);
 		public Database Database => database;
-		public bool IsValid => !IsNull && database.Find(handle) != null;
 
 		public bool Equals(ObjectId other) => ReferenceEquals(database, other.database) && handle == other.handle;
 		public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
@@ -62,15 +55,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
 			MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
 		}
-
-		public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
 	}
 
 	/// <summary>
 	/// Every object a database holds. A transaction takes a copy of an object when it first opens it
 	/// and copies it back when it is rolled back.
 	/// </summary>
-	public abstract class DBObject : IDisposable
+	public abstract class DBObject
 	{
 		internal Database database;
 		internal long handle;
@@ -78,13 +69,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public ObjectId ObjectId => database == null ? ObjectId.Null : new ObjectId(database, handle);
 		public Handle Handle => new Handle(handle);
 		public Database Database => database;
-		public ObjectId OwnerId { get; internal set; }
-		public bool IsNewObject => database == null;
-
-		public void Dispose() { }
-
-		/// <summary>Called when the object enters a database (owned objects enter with it).</summary>
-		internal virtual void OnAdded(Database db) { }
 
 		internal DBObject Snapshot()
 		{
@@ -124,31 +108,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		}
 	}
 
-	public sealed class Database : IDisposable
+	public sealed class Database
 	{
 		private readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
 		private long nextHandle = 1;
 
-		/// <summary>A new drawing with model space, layer 0, the standard linetypes, dimension style Standard and the named objects dictionary.</summary>
-		public Database() : this(true) { }
-
-		internal Database(bool buildDefaults)
+		internal Database()
 		{
 			TransactionManager = new TransactionManager(this);
-			if (!buildDefaults)
-				return;
-			BlockTableId = Register(new BlockTable(), 0);
-			LayerTableId = Register(new LayerTable(), 0);
-			LinetypeTableId = Register(new LinetypeTable(), 0);
-			DimStyleTableId = Register(new DimStyleTable(), 0);
-			NamedObjectsDictionaryId = Register(new DBDictionary(), 0);
-			var linetypes = (SymbolTable)Find(LinetypeTableId);
-			ObjectId continuous = linetypes.Add(new LinetypeTableRecord { Name = "Continuous" });
-			linetypes.Add(new LinetypeTableRecord { Name = "ByLayer" });
-			linetypes.Add(new LinetypeTableRecord { Name = "ByBlock" });
-			Clayer = ((SymbolTable)Find(LayerTableId)).Add(new LayerTableRecord { Name = "0", LinetypeObjectId = continuous });
-			Dimstyle = ((SymbolTable)Find(DimStyleTableId)).Add(new DimStyleTableRecord { Name = "Standard" });
-			CurrentSpaceId = ((SymbolTable)Find(BlockTableId)).Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
 		}
 
 		public TransactionManager TransactionManager { get; }
@@ -167,11 +134,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		/// <summary>Drawing-level system variables (read from and written to the drawing file).</summary>
 		internal Dictionary<string, object> SystemVariables { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-		public void Dispose() { }
-
 		internal DBObject Find(long handle) => objects.TryGetValue(handle, out DBObject obj) ? obj : null;
 		internal DBObject Find(ObjectId id) => id.IsNull || !ReferenceEquals(id.Database, this) ? null : Find(id.Handle.Value);
-		internal IEnumerable<DBObject> Objects => objects.Values;
 
 		/// <summary>Gives the object its handle (the next free one when 0) and makes it resolvable.</summary>
 		internal ObjectId Register(DBObject obj, long handle)
@@ -191,7 +155,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			obj.handle = handle;
 			objects.Add(handle, obj);
 			TransactionManager.TopTransactionInternal?.Added(obj);
-			obj.OnAdded(this);
 			return obj.ObjectId;
 		}
 
@@ -201,8 +164,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			obj.database = null;
 			obj.handle = 0;
 		}
-
-		internal T Record<T>(ObjectId id) where T : DBObject => Find(id) as T;
 	}
 
 	public sealed class TransactionManager
@@ -219,8 +180,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			return transaction;
 		}
 
-		public Transaction TopTransaction => TopTransactionInternal;
-		public int NumberOfActiveTransactions => open.Count;
 		internal Transaction TopTransactionInternal => open.Count == 0 ? null : open[open.Count - 1];
 		internal void Ended(Transaction transaction) => open.Remove(transaction);
 	}
@@ -325,14 +284,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			if (Has(record.Name))
 				throw new AcException("eDuplicateRecordName");
 			ObjectId id = Database.Register(record, 0);
-			record.OwnerId = ObjectId;
 			records.Add(id);
 			return id;
 		}
 
 		internal void AddExisting(SymbolTableRecord record)
 		{
-			record.OwnerId = ObjectId;
 			records.Add(record.ObjectId);
 		}
 
@@ -357,7 +314,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
 	{
 		public const string ModelSpace = "*Model_Space";
-		public const string PaperSpace = "*Paper_Space";
 		private List<ObjectId> entities = new List<ObjectId>();
 
 		public Point3d Origin { get; set; }
@@ -367,14 +323,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			if (Database == null)
 				throw new AcException("eNoDatabase");
 			ObjectId id = Database.Register(entity, 0);
-			entity.OwnerId = ObjectId;
 			entities.Add(id);
 			return id;
 		}
 
 		internal void AppendExisting(Entity entity)
 		{
-			entity.OwnerId = ObjectId;
 			entities.Add(entity.ObjectId);
 		}
 
@@ -412,8 +366,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	{
 		private List<DBDictionaryEntry> entries = new List<DBDictionaryEntry>();
 
-		public int Count => entries.Count;
-
 		public bool Contains(string entryName) => IndexOf(entryName) >= 0;
 
 		public ObjectId GetAt(string entryName)
@@ -430,21 +382,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			if (Database == null)
 				throw new AcException("eNoDatabase");
 			ObjectId id = Database.Register(newValue, 0);
-			newValue.OwnerId = ObjectId;
 			int index = IndexOf(searchKey);
 			if (index >= 0)
 				entries[index] = new DBDictionaryEntry(entries[index].Key, id);
 			else
 				entries.Add(new DBDictionaryEntry(searchKey, id));
 			return id;
-		}
-
-		public void Remove(string key)
-		{
-			int index = IndexOf(key);
-			if (index < 0)
-				throw new AcException("eKeyNotFound");
-			entries.RemoveAt(index);
 		}
 
 		private int IndexOf(string key) => entries.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase) && Database?.Find(e.Value) != null);
@@ -475,48 +418,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public enum DxfCode
 	{
-		Invalid = -9999,
-		Text = 1,
-		XCoordinate = 10,
-		Real = 40,
-		Int16 = 70,
 		Int32 = 90,
-		Bool = 290,
-		ExtendedDataAsciiString = 1000,
-		ExtendedDataReal = 1040,
-		ExtendedDataInteger16 = 1070,
-		ExtendedDataInteger32 = 1071,
 	}
 
-	public struct TypedValue : IEquatable<TypedValue>
+	public struct TypedValue
 	{
 		public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-		public TypedValue(int typeCode) : this(typeCode, null) { }
 		public short TypeCode { get; }
 		public object Value { get; }
-		public bool Equals(TypedValue other) => TypeCode == other.TypeCode && Equals(Value, other.Value);
-		public override bool Equals(object obj) => obj is TypedValue t && Equals(t);
-		public override int GetHashCode() => TypeCode ^ (Value?.GetHashCode() ?? 0);
-		public override string ToString() => "(" + TypeCode + "," + Value + ")";
 	}
 
-	public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+	public sealed class ResultBuffer
 	{
 		private readonly List<TypedValue> values = new List<TypedValue>();
-		public ResultBuffer() { }
 		public ResultBuffer(params TypedValue[] values) { this.values.AddRange(values ?? new TypedValue[0]); }
-		public void Add(TypedValue value) => values.Add(value);
 		public TypedValue[] AsArray() => values.ToArray();
-		public void Dispose() { }
-		public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
-		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
 	/// <summary>The running product's services.</summary>
 	public class HostApplicationServices
 	{
-		public static HostApplicationServices Current { get; set; } = new HostApplicationServices();
+		public static HostApplicationServices Current { get; } = new HostApplicationServices();
 		/// <summary>The product release year, as text.</summary>
-		public string releaseMarketVersion { get; set; } = "2025";
+		public string releaseMarketVersion { get; } = "2025";
 	}
 }

@@ -267,7 +267,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		/// <summary>Builds a database from the records: objects first (with their handles), then tables and links.</summary>
 		private sealed class Loader
 		{
-			private readonly Database db = new Database(false);
+			private readonly Database db = new Database();
 			private readonly BlockTable blocks = new BlockTable();
 			private readonly LayerTable layers = new LayerTable();
 			private readonly LinetypeTable linetypes = new LinetypeTable();
@@ -383,10 +383,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 						d.DimensionStyle = Lookup(dimstyles, r, "style", "Standard");
 					if (entity is BlockReference br)
 						br.BlockTableRecord = Lookup(blocks, r, "block", null);
-					if (entity is Polyline2d p2)
-						foreach (Vertex2d v in p2.Vertices) v.OwnerId = p2.ObjectId;
-					if (entity is Polyline3d p3)
-						foreach (PolylineVertex3d v in p3.Vertices) v.OwnerId = p3.ObjectId;
 				}
 				return db;
 			}

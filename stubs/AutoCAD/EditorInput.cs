@@ -1,6 +1,5 @@
 // Stand-in for the AutoCAD .NET API: Autodesk.AutoCAD.EditorInput (the command line: messages and prompts answered from the program's input).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -12,10 +11,7 @@ namespace Autodesk.AutoCAD.EditorInput
 	public enum PromptStatus
 	{
 		None = 5000,
-		Modeless = 5027,
-		Other = 5028,
 		OK = 5100,
-		Keyword = -5005,
 		Cancel = -5002,
 		Error = -5001,
 	}
@@ -77,8 +73,6 @@ namespace Autodesk.AutoCAD.EditorInput
 				answer = answer.Trim();
 				if (answer.Length == 0)
 				{
-					if (!string.IsNullOrEmpty(options.Keywords.Default))
-						return new PromptResult(PromptStatus.OK, options.Keywords.Default);
 					if (options.AllowNone)
 						return new PromptResult(PromptStatus.None, "");
 					continue;
@@ -102,13 +96,8 @@ namespace Autodesk.AutoCAD.EditorInput
 				{
 					if (options.UseDefaultValue)
 						return new PromptDoubleResult(PromptStatus.OK, "", options.DefaultValue);
-					if (options.AllowNone)
-						return new PromptDoubleResult(PromptStatus.None, "", 0);
 					continue;
 				}
-				string keyword = options.Keywords.Match(answer);
-				if (keyword != null)
-					return new PromptDoubleResult(PromptStatus.Keyword, keyword, 0);
 				if (!double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
 					WriteMessage("\nRequires numeric value.");
 				else if (value < 0 && !options.AllowNegative)
@@ -154,13 +143,11 @@ namespace Autodesk.AutoCAD.EditorInput
 		protected PromptOptions(string message) { Message = message; }
 		public string Message { get; set; }
 		public KeywordCollection Keywords { get; } = new KeywordCollection();
-		public bool AppendKeywordsToMessage { get; set; }
 	}
 
 	public sealed class PromptSelectionOptions
 	{
 		public string MessageForAdding { get; set; }
-		public string MessageForRemoval { get; set; }
 	}
 
 	public sealed class PromptKeywordOptions : PromptOptions
@@ -172,7 +159,6 @@ namespace Autodesk.AutoCAD.EditorInput
 	public sealed class PromptDoubleOptions : PromptOptions
 	{
 		public PromptDoubleOptions(string message) : base(message) { }
-		public bool AllowNone { get; set; }
 		public bool AllowNegative { get; set; } = true;
 		public bool AllowZero { get; set; } = true;
 		public bool UseDefaultValue { get; set; }
@@ -183,17 +169,11 @@ namespace Autodesk.AutoCAD.EditorInput
 	{
 		public PromptSaveFileOptions(string message) : base(message) { }
 		public string Filter { get; set; }
-		public string DialogCaption { get; set; }
-		public string InitialFileName { get; set; }
 	}
 
-	public sealed class KeywordCollection : IEnumerable<string>
+	public sealed class KeywordCollection
 	{
 		private readonly List<string> keywords = new List<string>();
-
-		public int Count => keywords.Count;
-		/// <summary>The keyword Enter gives (none when empty).</summary>
-		public string Default { get; set; }
 
 		public void Add(string globalName) => keywords.Add(globalName);
 
@@ -206,9 +186,6 @@ namespace Autodesk.AutoCAD.EditorInput
 			List<string> prefixed = keywords.Where(k => k.StartsWith(answer, StringComparison.OrdinalIgnoreCase)).ToList();
 			return prefixed.Count == 1 ? prefixed[0] : null;
 		}
-
-		public IEnumerator<string> GetEnumerator() => keywords.GetEnumerator();
-		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
 	public class PromptResult
@@ -216,7 +193,6 @@ namespace Autodesk.AutoCAD.EditorInput
 		internal PromptResult(PromptStatus status, string stringResult) { Status = status; StringResult = stringResult ?? ""; }
 		public PromptStatus Status { get; }
 		public string StringResult { get; }
-		public override string ToString() => "(" + Status + "," + StringResult + ")";
 	}
 
 	public sealed class PromptDoubleResult : PromptResult
@@ -241,7 +217,6 @@ namespace Autodesk.AutoCAD.EditorInput
 	{
 		private readonly ObjectId[] ids;
 		internal SelectionSet(IEnumerable<ObjectId> ids) { this.ids = ids.ToArray(); }
-		public int Count => ids.Length;
 		public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
 	}
 }

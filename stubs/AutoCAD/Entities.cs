@@ -81,7 +81,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public sealed class Line : Entity
 	{
-		public Line() { }
 		public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
 		public Point3d StartPoint { get; set; }
 		public Point3d EndPoint { get; set; }
@@ -151,7 +150,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public sealed class Vertex2d : Entity
 	{
 		public Vertex2d() { }
-		public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent) { Position = position; Bulge = bulge; }
 		public Point3d Position { get; set; }
 		public double Bulge { get; set; }
 		internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
@@ -160,7 +158,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public sealed class PolylineVertex3d : Entity
 	{
 		public PolylineVertex3d() { }
-		public PolylineVertex3d(Point3d position) { Position = position; }
 		public Point3d Position { get; set; }
 		internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
 	}
@@ -175,20 +172,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public ObjectId AppendVertex(TVertex vertex)
 		{
 			vertices.Add(vertex);
-			vertex.OwnerId = ObjectId;
 			return Database == null ? ObjectId.Null : Database.Register(vertex, 0);
 		}
 
 		internal IReadOnlyList<TVertex> Vertices => vertices;
-
-		internal override void OnAdded(Database db)
-		{
-			foreach (TVertex vertex in vertices)
-			{
-				db.Register(vertex, 0);
-				vertex.OwnerId = ObjectId;
-			}
-		}
 
 		public IEnumerator GetEnumerator() => vertices.Select(v => v.ObjectId).ToList().GetEnumerator();
 	}
@@ -215,16 +202,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	[Flags]
 	public enum HatchLoopTypes
 	{
-		Default = 0,
-		External = 1,
 		Polyline = 2,
-		Derived = 4,
-		Textbox = 8,
-		Outermost = 16,
 		NotClosed = 32,
 		SelfIntersecting = 64,
-		TextIsland = 128,
-		Duplicate = 256,
 	}
 
 	public struct BulgeVertex
@@ -337,10 +317,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public sealed class Solid : Quad
 	{
 		public Solid() { }
-		public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4)
-		{
-			SetPointAt(0, pointer1); SetPointAt(1, pointer2); SetPointAt(2, pointer3); SetPointAt(3, pointer4);
-		}
 		public Point3d GetPointAt(short index) => Corner(index);
 		public void SetPointAt(short index, Point3d value) => SetCorner(index, value);
 	}
@@ -539,7 +515,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	/// <summary>A dimension parallel to its two measured points.</summary>
 	public sealed class AlignedDimension : Dimension
 	{
-		public AlignedDimension() { }
 		public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimensionText, ObjectId dimensionStyle)
 		{
 			XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimensionText ?? ""; DimensionStyle = dimensionStyle;
@@ -564,7 +539,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	/// <summary>A dimension measured along the direction Rotation (radians from +X).</summary>
 	public sealed class RotatedDimension : Dimension
 	{
-		public RotatedDimension() { }
 		public RotatedDimension(double rotation, Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
 		{
 			Rotation = rotation; XLine1Point = line1Point; XLine2Point = line2Point; DimLinePoint = dimensionLinePoint; DimensionText = dimensionText ?? ""; DimensionStyle = dimensionStyle;
@@ -584,7 +558,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public sealed class BlockReference : Entity
 	{
 		public BlockReference() { }
-		public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
 
 		public Point3d Position { get; set; }
 		public double Rotation { get; set; }

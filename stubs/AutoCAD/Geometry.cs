@@ -2,11 +2,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
 {
-	public struct Point3d : IEquatable<Point3d>
+	public struct Point3d
 	{
 		public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 		public double X { get; }
@@ -15,27 +14,13 @@ namespace Autodesk.AutoCAD.Geometry
 		public static Point3d Origin => new Point3d(0, 0, 0);
 
 		public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-
-		public bool Equals(Point3d other) => X == other.X && Y == other.Y && Z == other.Z;
-		public override bool Equals(object obj) => obj is Point3d p && Equals(p);
-		public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
-		public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
-		public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
-		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
 	}
 
-	public struct Point2d : IEquatable<Point2d>
+	public struct Point2d
 	{
 		public Point2d(double x, double y) { X = x; Y = y; }
 		public double X { get; }
 		public double Y { get; }
-
-		public bool Equals(Point2d other) => X == other.X && Y == other.Y;
-		public override bool Equals(object obj) => obj is Point2d p && Equals(p);
-		public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
-		public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-		public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
-		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
 	}
 
 	/// <summary>A 4 x 4 transform acting on column vectors (p' = M p).</summary>
@@ -51,9 +36,6 @@ namespace Autodesk.AutoCAD.Geometry
 
 		/// <summary>leftSide x this.</summary>
 		public Matrix3d PreMultiplyBy(Matrix3d leftSide) => Multiply(leftSide, this);
-
-		/// <summary>this x rightSide.</summary>
-		public Matrix3d PostMultiplyBy(Matrix3d rightSide) => Multiply(this, rightSide);
 
 		public static Matrix3d operator *(Matrix3d a, Matrix3d b) => Multiply(a, b);
 
@@ -160,8 +142,6 @@ namespace Autodesk.AutoCAD.Geometry
 	public class Curve2dCollection : IEnumerable<Curve2d>
 	{
 		private readonly List<Curve2d> items = new List<Curve2d>();
-		public int Count => items.Count;
-		public Curve2d this[int index] => items[index];
 		public void Add(Curve2d curve) => items.Add(curve);
 		public IEnumerator<Curve2d> GetEnumerator() => items.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

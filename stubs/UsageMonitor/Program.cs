@@ -1,6 +1,5 @@
 // Stand-in for the usage monitor server: accepts the plug-in's usage events on 127.0.0.1 and logs each one.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -18,9 +17,7 @@ namespace UsageMonitor
     /// </summary>
     internal static class Program
     {
-        private static readonly DataContractJsonSerializer EventSerializer = new DataContractJsonSerializer(
-            typeof(UsageEvent),
-            new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+        private static readonly DataContractJsonSerializer EventSerializer = new DataContractJsonSerializer(typeof(UsageEvent));
 
         private static int Main(string[] args)
         {
@@ -147,7 +144,7 @@ namespace UsageMonitor
         }
 
         /// <summary>
-        /// The members UsageClient writes; all but the first three are optional.
+        /// The members UsageClient writes that are checked; the others are ignored (the log keeps the raw body).
         /// </summary>
         [DataContract]
         private sealed class UsageEvent
@@ -160,21 +157,6 @@ namespace UsageMonitor
 
             [DataMember(Name = "rt")]
             public string Rt { get; set; }
-
-            [DataMember(Name = "pluginVersion")]
-            public string PluginVersion { get; set; }
-
-            [DataMember(Name = "message")]
-            public string Message { get; set; }
-
-            [DataMember(Name = "localTimeUtc")]
-            public string LocalTimeUtc { get; set; }
-
-            [DataMember(Name = "hardwareId")]
-            public string HardwareId { get; set; }
-
-            [DataMember(Name = "metadata")]
-            public Dictionary<string, string> Metadata { get; set; }
         }
     }
 }
