@@ -33,6 +33,19 @@ public class ArrangeTests
 		Assert.Contains("changed 0, skipped 3, needing attention 0.", CommandRun.Run(path, "DIMARRANGE", "all\n\n"));
 	}
 
+	// A solid's corners run 0, 1, 3, 2 around it, and an arc is a stroke: the row under the solid keeps clear of
+	// its grown outline, the one under the arc's chord stays next to its baseline.
+	[Theory]
+	[InlineData("SOLID handle=21 layer=0 p0=0,0,0 p1=100,0,0 p2=0,50,0 p3=100,50,0\n", -0.9)]
+	[InlineData("ARC handle=21 layer=0 center=50,0,0 radius=50 start=0 end=3.141592653589793\n", -0.36)]
+	public void ObstaclesKeepTheirShape(string entity, double row)
+	{
+		string path = CommandRun.Drawing(entity + Dimension(0x25, 20, 80, -3));
+
+		Assert.Contains("changed 1, skipped 0, needing attention 0.", CommandRun.Run(path, "DIMARRANGE", "all\n\n"));
+		Assert.Equal(row, double.Parse(DimensionLineYs(path).Single()), 9);
+	}
+
 	[Theory]
 	[InlineData("21 22\n\n", Messages.NoCompatibleDimensions)]
 	[InlineData("all\n*Cancel*\n", Messages.ArrangementCancelled)]

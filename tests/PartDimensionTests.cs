@@ -69,6 +69,26 @@ public class PartDimensionTests
 		Assert.Empty(Created(path));
 	}
 
+	// ByLayer reads the layer (layer 0 too, outside a block), an off layer hides any linetype, and a dashed block
+	// reference still gives the members of their own Continuous linetype, not those that are ByBlock.
+	[Theory]
+	[InlineData("Continuous", "LINE handle=25 layer=H linetype=ByLayer start=40,0,0 end=40,50,0\n", "0-100")]
+	[InlineData("HIDDEN", "", "")]
+	[InlineData("Continuous", "LINE handle=25 layer=OFF linetype=Continuous start=40,0,0 end=40,50,0\n", "0-100")]
+	[InlineData("Continuous", "INSERT handle=40 layer=0 linetype=HIDDEN block=P position=200,0,0 rotation=0 scale=1,1,1\nENDBLOCK\n" +
+		"BLOCK handle=30 name=P origin=0,0,0\nLINE handle=31 layer=0 linetype=Continuous start=0,0,0 end=10,0,0\n" +
+		"LINE handle=32 layer=0 linetype=ByBlock start=5,0,0 end=5,10,0\n", "0-100 100-200 200-210 0-210")]
+	public void PointsFollowTheEffectiveLinetype(string layerZeroLinetype, string entities, string spans)
+	{
+		string path = CommandRun.Drawing("LINETYPE handle=15 name=HIDDEN\nLAYER handle=16 name=H linetype=HIDDEN off=false frozen=false\n" +
+			"LAYER handle=17 name=OFF linetype=Continuous off=true frozen=false\n" + CommandRun.Rectangle + entities);
+		File.WriteAllText(path, File.ReadAllText(path).Replace("name=0 linetype=Continuous", "name=0 linetype=" + layerZeroLinetype));
+
+		CommandRun.Run(path, "PARTDIMENSION", "all\nChain\nFirst\n\n");
+
+		Assert.Equal(spans, string.Join(" ", Created(path).Select(d => d.X1 + "-" + d.X2)));
+	}
+
 	// The side each axis goes to follows the stored settings: the first side (horizontal) goes up only for
 	// Primary without Secondary, the second (vertical) right only for Quaternary without Tertiary, never flip-only.
 	[Theory]

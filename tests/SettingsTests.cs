@@ -65,6 +65,8 @@ public class SettingsTests
 		Assert.Equal((FilterFlags)written, settings.Flags);
 		Assert.Equal(written == 15, settings.IsFlipOnly);
 		Assert.Equal(warning, Warning(form));
+		// The size limits are the outer size, so a framed dialog keeps the client area its rows are laid out in.
+		Assert.Equal(form.Size, form.MaximumSize);
 	}
 
 	[Fact]

@@ -320,16 +320,17 @@ namespace App.Outlines
                     ExtractCircle(circle, transform, defaultThickness, closedThickness, curveSegments, points);
                     return true;
                 case Arc arc:
-                    points.Add(ExtractArc(arc, transform, closedThickness, hatchSegments));
+                    points.Add(ExtractArc(arc, transform, defaultThickness, curveSegments));
                     return true;
                 case Hatch hatch:
                     ExtractHatch(hatch, transform, closedThickness, hatchSegments, points, issues);
                     return true;
+                // Solid and trace corners run 0, 1, 3, 2 around the outline.
                 case Solid solid:
-                    ExtractQuadraticEntity(solid, i => solid.GetPointAt(i), transform, closedThickness, points, issues);
+                    ExtractQuadraticEntity(solid, i => solid.GetPointAt((short)(i < 2 ? i : 5 - i)), transform, closedThickness, points, issues);
                     return true;
                 case Trace trace:
-                    ExtractQuadraticEntity(trace, i => trace.GetPointAt(i), transform, closedThickness, points, issues);
+                    ExtractQuadraticEntity(trace, i => trace.GetPointAt((short)(i < 2 ? i : 5 - i)), transform, closedThickness, points, issues);
                     return true;
                 case Face face:
                     ExtractQuadraticEntity(face, i => face.GetVertexAt(i), transform, closedThickness, points, issues);
@@ -532,7 +533,7 @@ namespace App.Outlines
             }
         }
 
-        private static List<PlanarPoint> ExtractArc(Arc arc, Matrix3d transform, double closedThickness, int segmentCount)
+        private static List<PlanarPoint> ExtractArc(Arc arc, Matrix3d transform, double defaultThickness, int segmentCount)
         {
             var delta = arc.EndAngle - arc.StartAngle;
             while (delta <= 0) delta += Math.PI * 2;
@@ -545,7 +546,7 @@ namespace App.Outlines
                 vertices.Add(From(source.TransformBy(transform)));
             }
 
-            return OutlineBuilder.Expand(vertices, true, closedThickness);
+            return OutlineBuilder.Expand(vertices, false, defaultThickness);
         }
 
         private static bool ExtractExtents(Entity entity, Matrix3d transform, double defaultThickness,

@@ -32,11 +32,11 @@ internal sealed class OptionsForm : Form
         MaximizeBox = false;
         MinimizeBox = false;
         Font = new Font(Messages.Messages.a(), 9f);
-        // Minimum and maximum equal the client size, so the absolute row and column sizes below
-        // always fit.
+        // Minimum and maximum equal the outer size that holds this client size, so the absolute
+        // row and column sizes below always fit.
         ClientSize = new Size(520, 398);
-        MinimumSize = new Size(520, 398);
-        MaximumSize = new Size(520, 398);
+        MinimumSize = Size;
+        MaximumSize = Size;
 
         var layout = new TableLayoutPanel
         {

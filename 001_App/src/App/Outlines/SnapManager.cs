@@ -54,7 +54,9 @@ internal sealed class EntityPointCollector
                 continue;
             }
 
-            AppendSupportedEntityGuideVertices(entity, transaction, Matrix3d.Identity, Messages.FallbackLinetypeName, vertices, differences, 0, progressTick);
+            // Nothing is inherited at the top level: ByBlock falls back to the fallback name and
+            // layer 0 keeps its own linetype.
+            AppendSupportedEntityGuideVertices(entity, transaction, Matrix3d.Identity, string.Empty, vertices, differences, 0, progressTick);
         }
 
         return new ExtractionResult(vertices, differences);
@@ -89,8 +91,9 @@ internal sealed class EntityPointCollector
 
         // Only entities whose resolved linetype equals the fallback name contribute points,
         // compared case-insensitively; any other resolved linetype is dropped silently, with no
-        // skip record.
-        if (!IsFallbackLinetypeName(resolvedLinetypeName))
+        // skip record. A shown block reference of another linetype is still expanded, since its
+        // members may have a linetype of their own.
+        if (!IsFallbackLinetypeName(resolvedLinetypeName) && (entity is not BlockReference || string.IsNullOrEmpty(resolvedLinetypeName)))
         {
             return;
         }
@@ -197,9 +200,9 @@ internal sealed class EntityPointCollector
         filteredDifference = null;
         resolvedLinetypeName = entity.Linetype;
 
-        if (string.IsNullOrWhiteSpace(resolvedLinetypeName) || string.Equals(resolvedLinetypeName, ByBlockLinetypeName, StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(resolvedLinetypeName) || string.Equals(resolvedLinetypeName, ByLayerLinetypeName, StringComparison.OrdinalIgnoreCase))
         {
-            // An empty or ByBlock linetype is settled through the layer instead. A false result
+            // An empty or ByLayer linetype is settled through the layer instead. A false result
             // here is the only path that records a skip for linetype reasons.
             var hasResolvedLinetype = TryGetEffectiveLayerLinetypeName(entity, transaction, inheritedSnapLinetypeName, out resolvedLinetypeName);
             if (hasResolvedLinetype)
@@ -211,11 +214,17 @@ internal sealed class EntityPointCollector
             return false;
         }
 
-        if (string.Equals(resolvedLinetypeName, ByLayerLinetypeName, StringComparison.OrdinalIgnoreCase))
+        // A layer that is off or frozen hides the entity whatever its own linetype.
+        if (!entity.LayerId.IsNull && transaction.GetObject(entity.LayerId, OpenMode.ForRead, false) is LayerTableRecord layerRecord && (layerRecord.IsOff || layerRecord.IsFrozen))
         {
-            // ByLayer never reads the layer here; it takes the inherited name, or the fallback
-            // name when that is blank. Top-level calls pass the fallback name, so a ByLayer entity
-            // outside any block always passes the fallback check.
+            resolvedLinetypeName = string.Empty;
+            return true;
+        }
+
+        if (string.Equals(resolvedLinetypeName, ByBlockLinetypeName, StringComparison.OrdinalIgnoreCase))
+        {
+            // ByBlock takes the inherited name, or the fallback name when that is blank, as it is
+            // outside any block.
             resolvedLinetypeName = string.IsNullOrWhiteSpace(inheritedSnapLinetypeName) ? Messages.FallbackLinetypeName : inheritedSnapLinetypeName;
             return true;
         }
