@@ -70,7 +70,7 @@ public class UsageTests
 	[Fact]
 	public void JsonIsEscapedInMemberOrderWithNullsLeftOut()
 	{
-		UsageRequest request = new() { Id = "q\"b\\s", Kind = "n\nt\tc\u0001\u00e9", Key = "r", Metadata = new Dictionary<string, string> { ["k\""] = "v" } };
+		UsageRequest request = new() { Id = "q\"b\\s", Kind = "n\nt\tc\u0001\u00e9", Key = "r", Metadata = new Dictionary<string, string> { ["k\""] = "v", ["n"] = null } };
 		request.SetChannel("");
 		Task<UsageResponse> sent = null;
 

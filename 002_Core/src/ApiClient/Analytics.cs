@@ -209,8 +209,8 @@ namespace ApiClient
 
         private static void AppendMetadata(StringBuilder json, ref bool isFirst, IDictionary<string, string> metadata)
         {
-            // Null and empty dictionaries are both omitted, so the backend never receives
-            // "metadata":{}.
+            // Null and empty dictionaries are both omitted, so the backend receives "metadata":{}
+            // only when every value is null.
             if (metadata is null || metadata.Count == 0)
             {
                 return;
@@ -222,9 +222,15 @@ namespace ApiClient
             json.Append('{');
 
             // The nested object needs its own first-member flag, separate from the outer object's.
+            // A null value drops its entry, as a null optional member is dropped.
             bool firstItem = true;
             foreach (KeyValuePair<string, string> item in metadata)
             {
+                if (item.Value is null)
+                {
+                    continue;
+                }
+
                 BeginMember(json, ref firstItem);
                 AppendName(json, item.Key);
                 json.Append(':');

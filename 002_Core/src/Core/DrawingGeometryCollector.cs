@@ -73,13 +73,14 @@ namespace Core
                     continue;
                 }
 
-                // Top-level entities start with the identity transform and Continuous as the
-                // inherited linetype, so ByBlock at model-space level resolves as Continuous.
+                // Top-level entities start with the identity transform and nothing inherited, so
+                // ByBlock at model-space level resolves as Continuous and layer 0 keeps its own
+                // linetype.
                 CollectEntity(
                     entity,
                     transaction,
                     Matrix3d.Identity,
-                    ContinuousLinetypeName,
+                    string.Empty,
                     visiblePoints,
                     diagnostics,
                     0,
@@ -117,8 +118,10 @@ namespace Core
             }
 
             // Any other linetype, including the empty string returned for an off or frozen layer,
-            // drops the entity silently with no diagnostic.
-            if (!IsContinuousEffectiveLinetype(effectiveLinetype))
+            // drops the entity silently with no diagnostic; a shown block reference is still
+            // expanded, since its members may have a linetype of their own.
+            if (!IsContinuousEffectiveLinetype(effectiveLinetype) &&
+                (entity is not BlockReference || string.IsNullOrEmpty(effectiveLinetype)))
             {
                 return;
             }
@@ -261,6 +264,15 @@ namespace Core
                     GetTypeName(entity),
                     StringTable.GetString240());
                 return false;
+            }
+
+            // An off or frozen layer hides the entity whatever its own linetype.
+            if (!entity.LayerId.IsNull &&
+                transaction.GetObject(entity.LayerId, OpenMode.ForRead, false) is LayerTableRecord layer &&
+                (layer.IsOff || layer.IsFrozen))
+            {
+                effectiveLinetype = string.Empty;
+                return true;
             }
 
             if (string.Equals(effectiveLinetype, ByBlockLinetypeName, StringComparison.OrdinalIgnoreCase))

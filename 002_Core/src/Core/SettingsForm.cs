@@ -22,11 +22,11 @@ namespace Core
 			base.MaximizeBox = false;
 			base.MinimizeBox = false;
 			base.Font = new Font(StringTable.GetString1(), 9f);
-			// Minimum and maximum equal the client size, so the dialog cannot be resized and the
-			// absolute row and column sizes below always fit.
+			// Minimum and maximum equal the outer size that holds this client size, so the dialog
+			// cannot be resized and the absolute row and column sizes below always fit.
 			base.ClientSize = new Size(520, 398);
-			base.MinimumSize = new Size(520, 398);
-			base.MaximumSize = new Size(520, 398);
+			base.MinimumSize = base.Size;
+			base.MaximumSize = base.Size;
 			TableLayoutPanel rootPanel = new TableLayoutPanel
 			{
 				Dock = DockStyle.Fill,
