@@ -1,8 +1,7 @@
 namespace Core
 {
     /// <summary>
-    /// Unit tangent, left unit normal and length of a dimension line. The 001 code names it Frame
-    /// and reads the three through A(), a() and B().
+    /// Unit tangent, left unit normal and length of a dimension line.
     /// </summary>
     internal readonly struct EdgeFrame
     {
@@ -18,11 +17,5 @@ namespace Core
         public Point2d Normal { get; }
 
         public double Length { get; }
-
-        public Point2d A() => Tangent;
-
-        public Point2d a() => Normal;
-
-        public double B() => Length;
     }
 }

@@ -32,7 +32,7 @@ internal static class ArrangementSolver
 			.Where(dimension => new[] { dimension.Start.X, dimension.Start.Y, dimension.End.X, dimension.End.Y, dimension.CrossOffset }.All(ArgumentChecks.IsFinite)
 				&& VectorExtensions.Length(VectorExtensions.Subtract(dimension.End, dimension.Start)) > 1e-09)
 			.Select(dimension => (Dimension: dimension, Frame: PathOffsetter.ComputeFrame(dimension)))
-			.OrderBy(item => item.Frame.B())
+			.OrderBy(item => item.Frame.Length)
 			.ThenBy(item => item.Dimension.Handle, StringComparer.Ordinal)
 			.ToList();
 		foreach (var (dimension, frame) in ordered)
@@ -40,7 +40,7 @@ internal static class ArrangementSolver
 			cancellationToken.ThrowIfCancellationRequested();
 			// The sign of the old offset keeps the side; an offset on the baseline takes the calculator's side.
 			double sigma = Math.Abs(dimension.CrossOffset) <= tolerance ? PathOffsetter.SideOfLine(frame, side) : Math.Sign(dimension.CrossOffset);
-			PlanarPoint outward = VectorExtensions.Scale(frame.a(), sigma);
+			PlanarPoint outward = VectorExtensions.Scale(frame.Normal, sigma);
 			PlanarPoint along = VectorExtensions.Perpendicular(outward);
 			double from = Math.Min(along.Dot(dimension.Start), along.Dot(dimension.End));
 			double to = Math.Max(along.Dot(dimension.Start), along.Dot(dimension.End));

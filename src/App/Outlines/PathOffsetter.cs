@@ -74,8 +74,8 @@ internal static class PathOffsetter
 	/// </summary>
 	public static List<PlanarPoint> BuildRectangle(s boundary, Frame frame, double start, double end)
 	{
-		PlanarPoint startOffset = VectorExtensions.Scale(frame.a(), start);
-		PlanarPoint endOffset = VectorExtensions.Scale(frame.a(), end);
+		PlanarPoint startOffset = VectorExtensions.Scale(frame.Normal, start);
+		PlanarPoint endOffset = VectorExtensions.Scale(frame.Normal, end);
 		// The end-offset edge is listed in reverse so the four corners go around the quad instead
 		// of crossing it.
 		List<PlanarPoint> corners =
@@ -95,7 +95,7 @@ internal static class PathOffsetter
 	{
 		// A zero dot product, or a NaN one, falls through to 1.0, so only a strictly negative
 		// product gives -1.0.
-		if (!(VectorExtensions.Dot(frame.a(), DirectionOf(mode)) < 0.0))
+		if (!(VectorExtensions.Dot(frame.Normal, DirectionOf(mode)) < 0.0))
 		{
 			return 1.0;
 		}
@@ -107,9 +107,9 @@ internal static class PathOffsetter
 	/// </summary>
 	public static double SignedDistance(Frame frame, FilterFlags flags)
 	{
-		// Each DirectionOf result is a unit axis vector, so this is the component of frame.a()
+		// Each DirectionOf result is a unit axis vector, so this is the component of frame.Normal
 		// along that axis.
-		return VectorExtensions.Dot(frame.a(), DirectionOf(flags));
+		return VectorExtensions.Dot(frame.Normal, DirectionOf(flags));
 	}
 
 	/// <summary>
@@ -129,18 +129,18 @@ internal static class PathOffsetter
 		{
 			throw new ArgumentOutOfRangeException(Messages.Messages.dv(), Messages.Messages.dw());
 		}
-		PlanarPoint startEnd = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.a(), offset));
-		PlanarPoint endEnd = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.a(), offset));
+		PlanarPoint startEnd = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint endEnd = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.Normal, offset));
 		List<List<PlanarPoint>> quads = new List<List<PlanarPoint>>(2);
 		// A quad whose offset moves the endpoint by 1e-09 or less is left out, so the list holds
 		// zero to two quads.
-		if (TryBuildQuad(boundary.a(), startEnd, VectorExtensions.Scale(frame.A(), width), out List<PlanarPoint> first))
+		if (TryBuildQuad(boundary.a(), startEnd, VectorExtensions.Scale(frame.Tangent, width), out List<PlanarPoint> first))
 		{
 			quads.Add(first);
 		}
-		// The width is negated so the second quad extends the opposite way along frame.A() from
+		// The width is negated so the second quad extends the opposite way along frame.Tangent from
 		// the first.
-		if (TryBuildQuad(boundary.B(), endEnd, VectorExtensions.Scale(frame.A(), 0.0 - width), out List<PlanarPoint> second))
+		if (TryBuildQuad(boundary.B(), endEnd, VectorExtensions.Scale(frame.Tangent, 0.0 - width), out List<PlanarPoint> second))
 		{
 			quads.Add(second);
 		}
@@ -166,16 +166,16 @@ internal static class PathOffsetter
 	/// </summary>
 	public static PlanarPoint ComputeNormal(Frame frame)
 	{
-		// The reference is picked from whichever component of frame.A() is larger in magnitude,
+		// The reference is picked from whichever component of frame.Tangent is larger in magnitude,
 		// and a tie picks (0, 1). The returned vector never has a negative dot product with the
-		// reference. For example, frame.A() = (-1, 0) gives reference (0, 1), so a(0, -1) is
-		// flipped to (0, 1).
-		PlanarPoint reference = Math.Abs(frame.A().A()) >= Math.Abs(frame.A().a()) ? new PlanarPoint(0.0, 1.0) : new PlanarPoint(-1.0, 0.0);
-		if (!(VectorExtensions.Dot(frame.a(), reference) >= 0.0))
+		// reference. For example, frame.Tangent = (-1, 0) gives reference (0, 1), so a normal of
+		// (0, -1) is flipped to (0, 1).
+		PlanarPoint reference = Math.Abs(frame.Tangent.X) >= Math.Abs(frame.Tangent.Y) ? new PlanarPoint(0.0, 1.0) : new PlanarPoint(-1.0, 0.0);
+		if (!(VectorExtensions.Dot(frame.Normal, reference) >= 0.0))
 		{
-			return VectorExtensions.Scale(frame.a(), -1.0);
+			return VectorExtensions.Scale(frame.Normal, -1.0);
 		}
-		return frame.a();
+		return frame.Normal;
 	}
 
 	public static PlanarPoint ComputeNormal(s boundary, Frame frame)
@@ -206,8 +206,8 @@ internal static class PathOffsetter
 
 	private static List<PlanarPoint> BuildParallelBand(s boundary, Frame frame, double offset, double start, double end)
 	{
-		PlanarPoint first = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.a(), offset));
-		PlanarPoint second = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.a(), offset));
+		PlanarPoint first = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint second = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.Normal, offset));
 		PlanarPoint normal = ComputeNormal(boundary, frame);
 		PlanarPoint startOffset = VectorExtensions.Scale(normal, start);
 		PlanarPoint endOffset = VectorExtensions.Scale(normal, end);
@@ -223,8 +223,8 @@ internal static class PathOffsetter
 
 	private static List<PlanarPoint> BuildHullBand(s boundary, Frame frame, double offset, double start, double end)
 	{
-		PlanarPoint first = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.a(), offset));
-		PlanarPoint second = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.a(), offset));
+		PlanarPoint first = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint second = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.Normal, offset));
 		PlanarPoint normal = ComputeNormal(boundary, frame);
 		// The box centre sits on the middle of the band. For example, start -0.05 and end 0.05
 		// give middleOffset 0 and halfHeight 0.05.
@@ -250,17 +250,17 @@ internal static class PathOffsetter
 
 	private static double GetWidth(s boundary, Frame frame)
 	{
-		// Falls back to frame.B() when d() is NaN, infinite, zero, negative or no more than 1e-09.
+		// Falls back to frame.Length when d() is NaN, infinite, zero, negative or no more than 1e-09.
 		if (!ArgumentChecks.IsFinite(boundary.d()) || !(boundary.d() > 1e-09))
 		{
-			return frame.B();
+			return frame.Length;
 		}
 		return boundary.d();
 	}
 
 	private static List<PlanarPoint> ConvexHull(IEnumerable<PlanarPoint> points)
 	{
-		List<PlanarPoint> sorted = points.Distinct().OrderBy(point => point.A()).ThenBy(point => point.a())
+		List<PlanarPoint> sorted = points.Distinct().OrderBy(point => point.X).ThenBy(point => point.Y)
 			.ToList();
 		// With no points or a single distinct point there is no hull to build, and the chains
 		// below need at least two points to trim safely.
@@ -273,7 +273,7 @@ internal static class PathOffsetter
 		{
 			// This is a monotone chain. A point is popped unless it makes a strict left turn above
 			// 1e-09, so collinear and nearly collinear points are dropped. The result runs
-			// counterclockwise in the (A, a) plane, starting at the point with the smallest A().
+			// counterclockwise in the (X, Y) plane, starting at the point with the smallest X.
 			while (lower.Count >= 2 && Cross(VectorExtensions.Subtract(lower[^1], lower[^2]), VectorExtensions.Subtract(point, lower[^1])) <= 1e-09)
 			{
 				lower.RemoveAt(lower.Count - 1);
@@ -301,7 +301,7 @@ internal static class PathOffsetter
 
 	private static double Cross(PlanarPoint first, PlanarPoint second)
 	{
-		return first.A() * second.a() - first.a() * second.A();
+		return first.X * second.Y - first.Y * second.X;
 	}
 
 	private static bool TryBuildQuad(PlanarPoint start, PlanarPoint end, PlanarPoint extent, out List<PlanarPoint> quad)
@@ -428,7 +428,7 @@ internal static class VectorExtensions
 	/// </summary>
 	public static PlanarPoint Add(this PlanarPoint left, PlanarPoint right)
 	{
-		return new PlanarPoint(left.A() + right.A(), left.a() + right.a());
+		return new PlanarPoint(left.X + right.X, left.Y + right.Y);
 	}
 
 	/// <summary>
@@ -436,7 +436,7 @@ internal static class VectorExtensions
 	/// </summary>
 	public static PlanarPoint Subtract(this PlanarPoint left, PlanarPoint right)
 	{
-		return new PlanarPoint(left.A() - right.A(), left.a() - right.a());
+		return new PlanarPoint(left.X - right.X, left.Y - right.Y);
 	}
 
 	/// <summary>
@@ -444,7 +444,7 @@ internal static class VectorExtensions
 	/// </summary>
 	public static PlanarPoint Scale(this PlanarPoint vector, double factor)
 	{
-		return new PlanarPoint(vector.A() * factor, vector.a() * factor);
+		return new PlanarPoint(vector.X * factor, vector.Y * factor);
 	}
 
 	/// <summary>
@@ -452,7 +452,7 @@ internal static class VectorExtensions
 	/// </summary>
 	public static double Dot(this PlanarPoint left, PlanarPoint right)
 	{
-		return left.A() * right.A() + left.a() * right.a();
+		return left.X * right.X + left.Y * right.Y;
 	}
 
 	/// <summary>
@@ -460,7 +460,7 @@ internal static class VectorExtensions
 	/// </summary>
 	public static double Cross(this PlanarPoint left, PlanarPoint right)
 	{
-		return left.A() * right.a() - left.a() * right.A();
+		return left.X * right.Y - left.Y * right.X;
 	}
 
 	/// <summary>
@@ -477,7 +477,7 @@ internal static class VectorExtensions
 	public static PlanarPoint Perpendicular(this PlanarPoint vector)
 	{
 		// This rotates a vector a quarter turn, so (1, 0) becomes (0, 1).
-		return new PlanarPoint(0.0 - vector.a(), vector.A());
+		return new PlanarPoint(0.0 - vector.Y, vector.X);
 	}
 }
 }
