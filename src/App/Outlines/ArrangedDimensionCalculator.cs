@@ -1,22 +1,23 @@
 namespace App.Outlines;
 
 /// <summary>
-/// Side, length ratio and end offset of an options rectangle (PathOffsetter.InflateWithOptions).
+/// The side (Sync), length ratio and end offset (MinimumGap) of an options rectangle
+/// (PathOffsetter.InflateWithOptions).
 /// </summary>
-internal interface U
+internal interface RectangleOptions
 {
-	ScanMode a();
+	ScanMode Sync { get; }
 
-	double B();
+	double LengthRatio { get; }
 
-	double b();
+	double MinimumGap { get; }
 }
 
 /// <summary>
 /// The parameters of one arrangement. The solver reads BaseSpacing, PointSpacing, Tolerance and
 /// Sync; the export writes them all.
 /// </summary>
-internal sealed class ArrangedDimensionCalculator : U
+internal sealed class ArrangedDimensionCalculator : RectangleOptions
 {
 	public ExportKind Strategy { get; set; }
 
@@ -49,19 +50,4 @@ internal sealed class ArrangedDimensionCalculator : U
 	public ScanMode Sync { get; set; }
 
 	public double LengthRatio { get; }
-
-	ScanMode U.a()
-	{
-		return Sync;
-	}
-
-	double U.B()
-	{
-		return LengthRatio;
-	}
-
-	double U.b()
-	{
-		return MinimumGap;
-	}
 }

@@ -24,7 +24,7 @@ internal static class ArrangementSolver
 		}
 		double clear = ArgumentChecks.Clamp(calculator.PointSpacing, 0.0, Tolerances.MaxSize);
 		double tolerance = calculator.Tolerance > 0.0 ? calculator.Tolerance : Tolerances.Epsilon;
-		ScanMode side = ((U)calculator).a();
+		ScanMode side = calculator.Sync;
 		Dictionary<string, double> weights = new Dictionary<string, double>();
 		List<(PlanarPoint Out, double From, double To, double Level, Models.Rect Box)> placed = new();
 		// Short spans go first so they sit nearest the geometry; the handle makes the order stable.

@@ -4,22 +4,21 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace App.Outlines;
 
 /// <summary>
-/// The dimension line as PathOffsetter reads it: a() Start, B() End, c() the policy, C() the span
-/// length, D() the mode and d() the extension.
+/// The dimension line as PathOffsetter reads it; SpanLength is the distance from Start to End.
 /// </summary>
-internal interface s
+internal interface OffsetBoundary
 {
-	PlanarPoint a();
+	PlanarPoint Start { get; }
 
-	PlanarPoint B();
+	PlanarPoint End { get; }
 
-	RetryPolicy c();
+	RetryPolicy Policy { get; }
 
-	double C();
+	double SpanLength { get; }
 
-	SyncMode D();
+	SyncMode Mode { get; }
 
-	double d();
+	double Extension { get; }
 }
 
 /// <summary>
@@ -34,19 +33,9 @@ internal sealed record DimensionGeometry(
 	double Length,
 	RetryPolicy Policy,
 	SyncMode Mode,
-	double Extension) : s
+	double Extension) : OffsetBoundary
 {
-	PlanarPoint s.a() => Start;
-
-	PlanarPoint s.B() => End;
-
-	RetryPolicy s.c() => Policy;
-
-	double s.C() => End.Subtract(Start).Length();
-
-	SyncMode s.D() => Mode;
-
-	double s.d() => Extension;
+	double OffsetBoundary.SpanLength => End.Subtract(Start).Length();
 }
 
 internal sealed record DimensionOutline(string Handle, string ObjectIdText, DimensionGeometry Geometry);

@@ -10,9 +10,9 @@ internal static class PathOffsetter
 	/// <summary>
 	/// 从边界创建局部坐标系。
 	/// </summary>
-	public static Frame ComputeFrame(s boundary)
+	public static Frame ComputeFrame(OffsetBoundary boundary)
 	{
-		PlanarPoint direction = VectorExtensions.Subtract(boundary.B(), boundary.a());
+		PlanarPoint direction = VectorExtensions.Subtract(boundary.End, boundary.Start);
 		double length = VectorExtensions.Length(direction);
 		// Normalising divides by this length, so endpoints within 1e-09 of each other are rejected
 		// first. For example, a direction of (3, 4) has length 5 and becomes (0.6, 0.8), with
@@ -25,12 +25,12 @@ internal static class PathOffsetter
 		return new Frame(xAxis, VectorExtensions.Perpendicular(xAxis), length);
 	}
 
-	public static List<PlanarPoint> Inflate(s boundary, double offset, double width = 0.1)
+	public static List<PlanarPoint> Inflate(OffsetBoundary boundary, double offset, double width = 0.1)
 	{
 		return Inflate(boundary, ComputeFrame(boundary), offset, width);
 	}
 
-	public static List<PlanarPoint> Inflate(s boundary, Frame frame, double offset, double width = 0.1)
+	public static List<PlanarPoint> Inflate(OffsetBoundary boundary, Frame frame, double offset, double width = 0.1)
 	{
 		// The width must be finite and strictly positive before it is turned into end offsets.
 		if (!ArgumentChecks.IsFinite(width) || width <= 0.0)
@@ -41,30 +41,30 @@ internal static class PathOffsetter
 		return Inflate(boundary, frame, offset, range.Start, range.End);
 	}
 
-	public static List<PlanarPoint> Inflate(s boundary, Frame frame, double offset, double start, double end)
+	public static List<PlanarPoint> Inflate(OffsetBoundary boundary, Frame frame, double offset, double start, double end)
 	{
 		// Any RetryPolicy value other than these two throws.
-		return boundary.c() switch
+		return boundary.Policy switch
 		{
 			RetryPolicy.Disabled => BuildParallelBand(boundary, frame, offset, start, end),
 			RetryPolicy.Enabled => BuildHullBand(boundary, frame, offset, start, end),
-			_ => throw new ArgumentOutOfRangeException(Messages.Messages.Dp(), boundary.c(), null),
+			_ => throw new ArgumentOutOfRangeException(Messages.Messages.Dp(), boundary.Policy, null),
 		};
 	}
 
-	public static List<PlanarPoint> InflateWithOptions(s boundary, U options)
+	public static List<PlanarPoint> InflateWithOptions(OffsetBoundary boundary, RectangleOptions options)
 	{
 		// side is ±1 and multiplies both offsets, so the rectangle flips to the side chosen by
-		// options.a(). For example, side -1, C() 2, B() 0.5 and b() 0.3 give start -1.0 and end
-		// -0.3.
-		double side = SideOfLine(ComputeFrame(boundary), options.a());
-		return BuildRectangle(boundary, side * boundary.C() * options.B(), side * options.b());
+		// options.Sync. For example, side -1, SpanLength 2, LengthRatio 0.5 and MinimumGap 0.3 give
+		// start -1.0 and end -0.3.
+		double side = SideOfLine(ComputeFrame(boundary), options.Sync);
+		return BuildRectangle(boundary, side * boundary.SpanLength * options.LengthRatio, side * options.MinimumGap);
 	}
 
 	/// <summary>
 	/// 沿局部坐标系 Y 轴按两个偏移量生成四边形。
 	/// </summary>
-	public static List<PlanarPoint> BuildRectangle(s boundary, double start, double end)
+	public static List<PlanarPoint> BuildRectangle(OffsetBoundary boundary, double start, double end)
 	{
 		return BuildRectangle(boundary, ComputeFrame(boundary), start, end);
 	}
@@ -72,7 +72,7 @@ internal static class PathOffsetter
 	/// <summary>
 	/// 沿局部坐标系 Y 轴按两个偏移量生成四边形。
 	/// </summary>
-	public static List<PlanarPoint> BuildRectangle(s boundary, Frame frame, double start, double end)
+	public static List<PlanarPoint> BuildRectangle(OffsetBoundary boundary, Frame frame, double start, double end)
 	{
 		PlanarPoint startOffset = VectorExtensions.Scale(frame.Normal, start);
 		PlanarPoint endOffset = VectorExtensions.Scale(frame.Normal, end);
@@ -80,10 +80,10 @@ internal static class PathOffsetter
 		// of crossing it.
 		List<PlanarPoint> corners =
 		[
-			VectorExtensions.Add(boundary.a(), startOffset),
-			VectorExtensions.Add(boundary.B(), startOffset),
-			VectorExtensions.Add(boundary.B(), endOffset),
-			VectorExtensions.Add(boundary.a(), endOffset)
+			VectorExtensions.Add(boundary.Start, startOffset),
+			VectorExtensions.Add(boundary.End, startOffset),
+			VectorExtensions.Add(boundary.End, endOffset),
+			VectorExtensions.Add(boundary.Start, endOffset)
 		];
 		return corners;
 	}
@@ -115,7 +115,7 @@ internal static class PathOffsetter
 	/// <summary>
 	/// 在边界两端沿局部 X 轴生成两个四边形。
 	/// </summary>
-	public static List<List<PlanarPoint>> BuildOffsetLines(s boundary, double offset, double width = 0.05)
+	public static List<List<PlanarPoint>> BuildOffsetLines(OffsetBoundary boundary, double offset, double width = 0.05)
 	{
 		return BuildOffsetLines(boundary, ComputeFrame(boundary), offset, width);
 	}
@@ -123,24 +123,24 @@ internal static class PathOffsetter
 	/// <summary>
 	/// 在边界两端沿局部 X 轴生成两个四边形。
 	/// </summary>
-	public static List<List<PlanarPoint>> BuildOffsetLines(s boundary, Frame frame, double offset, double width = 0.05)
+	public static List<List<PlanarPoint>> BuildOffsetLines(OffsetBoundary boundary, Frame frame, double offset, double width = 0.05)
 	{
 		if (!ArgumentChecks.IsFinite(width) || width <= 0.0)
 		{
 			throw new ArgumentOutOfRangeException(Messages.Messages.dv(), Messages.Messages.dw());
 		}
-		PlanarPoint startEnd = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.Normal, offset));
-		PlanarPoint endEnd = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint startEnd = VectorExtensions.Add(boundary.Start, VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint endEnd = VectorExtensions.Add(boundary.End, VectorExtensions.Scale(frame.Normal, offset));
 		List<List<PlanarPoint>> quads = new List<List<PlanarPoint>>(2);
 		// A quad whose offset moves the endpoint by 1e-09 or less is left out, so the list holds
 		// zero to two quads.
-		if (TryBuildQuad(boundary.a(), startEnd, VectorExtensions.Scale(frame.Tangent, width), out List<PlanarPoint> first))
+		if (TryBuildQuad(boundary.Start, startEnd, VectorExtensions.Scale(frame.Tangent, width), out List<PlanarPoint> first))
 		{
 			quads.Add(first);
 		}
 		// The width is negated so the second quad extends the opposite way along frame.Tangent from
 		// the first.
-		if (TryBuildQuad(boundary.B(), endEnd, VectorExtensions.Scale(frame.Tangent, 0.0 - width), out List<PlanarPoint> second))
+		if (TryBuildQuad(boundary.End, endEnd, VectorExtensions.Scale(frame.Tangent, 0.0 - width), out List<PlanarPoint> second))
 		{
 			quads.Add(second);
 		}
@@ -178,36 +178,36 @@ internal static class PathOffsetter
 		return frame.Normal;
 	}
 
-	public static PlanarPoint ComputeNormal(s boundary, Frame frame)
+	public static PlanarPoint ComputeNormal(OffsetBoundary boundary, Frame frame)
 	{
 		// Both known modes share the same normal; only GetEndOffsets tells them apart.
-		return boundary.D() switch
+		return boundary.Mode switch
 		{
 			SyncMode.Manual => ComputeNormal(frame),
 			SyncMode.Automatic => ComputeNormal(frame),
-			_ => throw new ArgumentOutOfRangeException(Messages.Messages.Dp(), boundary.D(), null),
+			_ => throw new ArgumentOutOfRangeException(Messages.Messages.Dp(), boundary.Mode, null),
 		};
 	}
 
 	/// <summary>
 	/// 按方向偏移类型生成局部 Y 轴偏移范围。
 	/// </summary>
-	public static (double Start, double End) GetEndOffsets(s boundary, double width)
+	public static (double Start, double End) GetEndOffsets(OffsetBoundary boundary, double width)
 	{
 		// Manual puts the whole band on one side of the shifted edge. Automatic centres it, so
 		// width 0.1 gives -0.05 to 0.05.
-		return boundary.D() switch
+		return boundary.Mode switch
 		{
 			SyncMode.Manual => new ValueTuple<double, double>(0.0, width),
 			SyncMode.Automatic => new ValueTuple<double, double>(0.0 - width / 2.0, width / 2.0),
-			_ => throw new ArgumentOutOfRangeException(Messages.Messages.Dp(), boundary.D(), null),
+			_ => throw new ArgumentOutOfRangeException(Messages.Messages.Dp(), boundary.Mode, null),
 		};
 	}
 
-	private static List<PlanarPoint> BuildParallelBand(s boundary, Frame frame, double offset, double start, double end)
+	private static List<PlanarPoint> BuildParallelBand(OffsetBoundary boundary, Frame frame, double offset, double start, double end)
 	{
-		PlanarPoint first = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.Normal, offset));
-		PlanarPoint second = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint first = VectorExtensions.Add(boundary.Start, VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint second = VectorExtensions.Add(boundary.End, VectorExtensions.Scale(frame.Normal, offset));
 		PlanarPoint normal = ComputeNormal(boundary, frame);
 		PlanarPoint startOffset = VectorExtensions.Scale(normal, start);
 		PlanarPoint endOffset = VectorExtensions.Scale(normal, end);
@@ -221,10 +221,10 @@ internal static class PathOffsetter
 		return corners;
 	}
 
-	private static List<PlanarPoint> BuildHullBand(s boundary, Frame frame, double offset, double start, double end)
+	private static List<PlanarPoint> BuildHullBand(OffsetBoundary boundary, Frame frame, double offset, double start, double end)
 	{
-		PlanarPoint first = VectorExtensions.Add(boundary.a(), VectorExtensions.Scale(frame.Normal, offset));
-		PlanarPoint second = VectorExtensions.Add(boundary.B(), VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint first = VectorExtensions.Add(boundary.Start, VectorExtensions.Scale(frame.Normal, offset));
+		PlanarPoint second = VectorExtensions.Add(boundary.End, VectorExtensions.Scale(frame.Normal, offset));
 		PlanarPoint normal = ComputeNormal(boundary, frame);
 		// The box centre sits on the middle of the band. For example, start -0.05 and end 0.05
 		// give middleOffset 0 and halfHeight 0.05.
@@ -248,14 +248,15 @@ internal static class PathOffsetter
 		}));
 	}
 
-	private static double GetWidth(s boundary, Frame frame)
+	private static double GetWidth(OffsetBoundary boundary, Frame frame)
 	{
-		// Falls back to frame.Length when d() is NaN, infinite, zero, negative or no more than 1e-09.
-		if (!ArgumentChecks.IsFinite(boundary.d()) || !(boundary.d() > 1e-09))
+		// Falls back to frame.Length when Extension is NaN, infinite, zero, negative or no more than
+		// 1e-09.
+		if (!ArgumentChecks.IsFinite(boundary.Extension) || !(boundary.Extension > 1e-09))
 		{
 			return frame.Length;
 		}
-		return boundary.d();
+		return boundary.Extension;
 	}
 
 	private static List<PlanarPoint> ConvexHull(IEnumerable<PlanarPoint> points)

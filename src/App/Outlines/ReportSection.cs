@@ -11,5 +11,5 @@ internal sealed class ReportSection
     /// </summary>
     public PageLayout Layout { get; set; } = new PageLayout();
 
-    public s Style { get; set; }
+    public OffsetBoundary Style { get; set; }
 }
