@@ -16,17 +16,15 @@ namespace Core
     /// </summary>
     internal sealed class DimensionSettings(ArrangementSettings settings)
     {
-        private OptionsSource Source => settings;
+        public Priority Priority { get => (Priority)settings.WriteMode; set => settings.WriteMode = (WriteMode)value; }
 
-        public Priority Priority { get => (Priority)Source.A(); set => Source.A((WriteMode)value); }
+        public bool AllPermissions { get => settings.IsFlipOnly; set => settings.IsFlipOnly = value; }
 
-        public bool AllPermissions { get => Source.jz(); set => Source.A(value); }
+        public Permissions Permissions { get => (Permissions)settings.Flags; set => settings.Flags = (FilterFlags)value; }
 
-        public Permissions Permissions { get => (Permissions)Source.a(); set => Source.A((FilterFlags)value); }
+        public Color2 Color { get => (Color2)settings.Kind; set => settings.Kind = (ExportKind)value; }
 
-        public Color2 Color { get => (Color2)Source.b(); set => Source.A((ExportKind)value); }
-
-        public Status Status { get => (Status)Source.G(); set => Source.A((ValidationMode)value); }
+        public Status Status { get => (Status)settings.ValidationMode; set => settings.ValidationMode = (ValidationMode)value; }
 
         public bool IsAutomatic => AllPermissions;
 

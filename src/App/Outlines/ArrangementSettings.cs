@@ -8,25 +8,15 @@ using Messages = DimensionArranger.AutoCAD.Messages;
 /// </summary>
 internal interface OptionsSource
 {
-	void A(WriteMode value);
+	WriteMode WriteMode { get; set; }
 
-	void A(bool value);
+	bool IsFlipOnly { get; set; }
 
-	void A(FilterFlags value);
+	FilterFlags Flags { get; set; }
 
-	void A(ExportKind value);
+	ExportKind Kind { get; set; }
 
-	void A(ValidationMode value);
-
-	WriteMode A();
-
-	bool jz();
-
-	FilterFlags a();
-
-	ExportKind b();
-
-	ValidationMode G();
+	ValidationMode ValidationMode { get; set; }
 }
 
 /// <summary>
@@ -182,55 +172,5 @@ internal sealed class ArrangementSettings : OptionsSource
 	public static string FormatValue(Enum value)
 	{
 		return value.ToString();
-	}
-
-	void OptionsSource.A(WriteMode value)
-	{
-		WriteMode = value;
-	}
-
-	void OptionsSource.A(bool value)
-	{
-		IsFlipOnly = value;
-	}
-
-	void OptionsSource.A(FilterFlags value)
-	{
-		Flags = value;
-	}
-
-	void OptionsSource.A(ExportKind value)
-	{
-		Kind = value;
-	}
-
-	void OptionsSource.A(ValidationMode value)
-	{
-		ValidationMode = value;
-	}
-
-	WriteMode OptionsSource.A()
-	{
-		return WriteMode;
-	}
-
-	bool OptionsSource.jz()
-	{
-		return IsFlipOnly;
-	}
-
-	FilterFlags OptionsSource.a()
-	{
-		return Flags;
-	}
-
-	ExportKind OptionsSource.b()
-	{
-		return Kind;
-	}
-
-	ValidationMode OptionsSource.G()
-	{
-		return ValidationMode;
 	}
 }

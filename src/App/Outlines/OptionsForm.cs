@@ -197,13 +197,13 @@ internal sealed class OptionsForm : Form
 
     public void WriteSettings(OptionsSource options)
     {
-        options.A(SelectedWriteMode);
+        options.WriteMode = SelectedWriteMode;
         // "All sides" is stored as its own flag as well as in the flag set. ReadSettings relies on
         // that flag first, so the two writes must stay consistent.
-        options.A(SelectedFilters == FilterFlags.All);
-        options.A(SelectedFilters);
-        options.A(SelectedExportKind);
-        options.A(strictValidationRadio.Checked ? ValidationMode.Strict : ValidationMode.Skip);
+        options.IsFlipOnly = SelectedFilters == FilterFlags.All;
+        options.Flags = SelectedFilters;
+        options.Kind = SelectedExportKind;
+        options.ValidationMode = strictValidationRadio.Checked ? ValidationMode.Strict : ValidationMode.Skip;
     }
 
     private WriteMode SelectedWriteMode
@@ -346,21 +346,21 @@ internal sealed class OptionsForm : Form
     {
         // Any stored value other than Append selects overwrite, so exactly one of the pair is
         // always checked.
-        overwriteRadio.Checked = options.A() != WriteMode.Append;
-        appendRadio.Checked = options.A() == WriteMode.Append;
+        overwriteRadio.Checked = options.WriteMode != WriteMode.Append;
+        appendRadio.Checked = options.WriteMode == WriteMode.Append;
 
         // When the stored all-sides flag is set, every box is checked, whatever flag set is
         // stored.
-        FilterFlags current = options.jz() ? FilterFlags.All : options.a();
+        FilterFlags current = options.IsFlipOnly ? FilterFlags.All : options.Flags;
         topCheckBox.Checked = current.HasFlag(FilterFlags.Primary);
         bottomCheckBox.Checked = current.HasFlag(FilterFlags.Secondary);
         leftCheckBox.Checked = current.HasFlag(FilterFlags.Tertiary);
         rightCheckBox.Checked = current.HasFlag(FilterFlags.Quaternary);
 
-        unsetRadio.Checked = options.b() == ExportKind.Unset;
-        standardRadio.Checked = options.b() == ExportKind.Standard;
-        compactRadio.Checked = options.b() == ExportKind.Compact;
-        verboseRadio.Checked = options.b() == ExportKind.Verbose;
+        unsetRadio.Checked = options.Kind == ExportKind.Unset;
+        standardRadio.Checked = options.Kind == ExportKind.Standard;
+        compactRadio.Checked = options.Kind == ExportKind.Compact;
+        verboseRadio.Checked = options.Kind == ExportKind.Verbose;
 
         // If the stored kind matches none of the four buttons, standard is used. That keeps the
         // group from opening with nothing selected and matches the fallback in SelectedExportKind.
@@ -371,8 +371,8 @@ internal sealed class OptionsForm : Form
 
         // Any value other than Strict maps to skip, just as WriteSettings writes only Strict or
         // Skip back.
-        skipValidationRadio.Checked = options.G() != ValidationMode.Strict;
-        strictValidationRadio.Checked = options.G() == ValidationMode.Strict;
+        skipValidationRadio.Checked = options.ValidationMode != ValidationMode.Strict;
+        strictValidationRadio.Checked = options.ValidationMode == ValidationMode.Strict;
     }
 
     /// <summary>
