@@ -3,6 +3,4 @@ global using PlanarPoint = Core.Point2d;
 global using Frame = Core.EdgeFrame;
 global using DimensionConstraint = App.Outlines.DimensionGeometry;
 global using ScanFailure = App.Outlines.SkipRecord;
-global using q = App.Outlines.StageTimings;
 global using ReportDetail = App.Outlines.StageTimings;
-global using Q = Core.q;

@@ -19,7 +19,7 @@ namespace Core
 
         private readonly ReportDetail options;
 
-        private readonly q factory;
+        private readonly PolicyFactory factory;
 
         private readonly System.TimeSpan slowCallDuration;
 
@@ -35,7 +35,7 @@ namespace Core
             System.TimeSpan samplingWindow,
             int maxRetries,
             ReportDetail options = null,
-            q factory = null)
+            PolicyFactory factory = null)
         {
             this.attemptTimeout = attemptTimeout;
             this.backoffDelay = backoffDelay;
@@ -47,8 +47,9 @@ namespace Core
             // A null options argument becomes a ReportDetail whose seven spans are all
             // TimeSpan.Zero, so GetOptions never returns null.
             this.options = options ?? new ReportDetail(System.TimeSpan.Zero, System.TimeSpan.Zero, System.TimeSpan.Zero, System.TimeSpan.Zero, System.TimeSpan.Zero, System.TimeSpan.Zero, System.TimeSpan.Zero);
-            // A null factory is replaced by q.A(), so GetFactory never returns null.
-            this.factory = factory ?? q.A();
+            // A null factory is replaced by PolicyFactory.CreateDefault(), so GetFactory never
+            // returns null.
+            this.factory = factory ?? PolicyFactory.CreateDefault();
         }
         public System.TimeSpan GetAttemptTimeout()
         {
@@ -61,7 +62,7 @@ namespace Core
         /// <summary>
         /// Returns the value passed as the category argument.
         /// </summary>
-        public System.TimeSpan CategoryAttribute()
+        public System.TimeSpan GetCategory()
         {
             return category;
         }
@@ -73,7 +74,7 @@ namespace Core
         {
             return options;
         }
-        public q GetFactory()
+        public PolicyFactory GetFactory()
         {
             return factory;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Core;
 
 namespace App.Outlines
 {
@@ -8,7 +9,7 @@ namespace App.Outlines
     /// </summary>
     internal sealed class ResilienceOptions
     {
-        public ResilienceOptions(TimeSpan initialDelay, TimeSpan maxDelay, TimeSpan backoffStep, TimeSpan jitter, TimeSpan deadline, TimeSpan cooldown, int maxRetries, q timeouts = null, Q policy = null)
+        public ResilienceOptions(TimeSpan initialDelay, TimeSpan maxDelay, TimeSpan backoffStep, TimeSpan jitter, TimeSpan deadline, TimeSpan cooldown, int maxRetries, StageTimings timeouts = null, PolicyFactory policy = null)
         {
             InitialDelay = initialDelay;
             MaxDelay = maxDelay;
@@ -17,11 +18,12 @@ namespace App.Outlines
             Deadline = deadline;
             Cooldown = cooldown;
             MaxRetries = maxRetries;
-            // A null timeouts argument becomes a q with all seven spans set to zero, so Timeouts
-            // is never null after construction.
-            Timeouts = timeouts ?? new q(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero);
-            // A null policy falls back to Q.A(), so Policy is never null either.
-            Policy = policy ?? Q.A();
+            // A null timeouts argument becomes a StageTimings with all seven spans set to zero, so
+            // Timeouts is never null after construction.
+            Timeouts = timeouts ?? new StageTimings(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero);
+            // A null policy falls back to PolicyFactory.CreateDefault(), so Policy is never null
+            // either.
+            Policy = policy ?? PolicyFactory.CreateDefault();
         }
 
         public TimeSpan InitialDelay { get; }
@@ -32,9 +34,9 @@ namespace App.Outlines
 
         public TimeSpan Jitter { get; }
 
-        public q Timeouts { get; }
+        public StageTimings Timeouts { get; }
 
-        public Q Policy { get; }
+        public PolicyFactory Policy { get; }
 
         public TimeSpan Deadline { get; }
 
