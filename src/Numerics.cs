@@ -3,7 +3,7 @@
 /// </summary>
 internal static class Hasher
 {
-	public static int A<T1, T2>(T1 first, T2 second)
+	public static int Combine<T1, T2>(T1 first, T2 second)
 	{
 		return unchecked(EqualityComparer<T1>.Default.GetHashCode(first) * 397 ^ EqualityComparer<T2>.Default.GetHashCode(second));
 	}
@@ -14,7 +14,7 @@ internal static class Hasher
 /// </summary>
 internal static class FloatMath
 {
-	public static bool A(double value)
+	public static bool IsZero(double value)
 	{
 		return Math.Abs(value) <= App.Outlines.Tolerances.Epsilon;
 	}

@@ -64,7 +64,7 @@ public class UsageTests
 	{
 		// Port 9 refuses at once: a request that went out would fail with HttpRequestException instead.
 		using UsageClient client = new("http://127.0.0.1:9/");
-		await Assert.ThrowsAsync<ArgumentException>(() => client.SendAsync2(new UsageRequest { Id = id, Kind = kind, Key = key }));
+		await Assert.ThrowsAsync<ArgumentException>(() => client.SendAsync(new UsageRequest { Id = id, Kind = kind, Key = key }));
 	}
 
 	[Fact]
@@ -74,7 +74,7 @@ public class UsageTests
 		request.SetChannel("");
 		Task<UsageResponse> sent = null;
 
-		string body = Receive(url => sent = new UsageClient(url).SendAsync2(request));
+		string body = Receive(url => sent = new UsageClient(url).SendAsync(request));
 
 		Assert.Equal(@"{""licenseKey"":""q\""b\\s"",""event"":""n\nt\tc\u0001" + "\u00e9" + @""",""rt"":""r"",""hardwareId"":"""",""metadata"":{""k\"""":""v""}}", body);
 		Assert.Equal("7", sent.Result.GetId());

@@ -53,7 +53,7 @@ namespace ApiClient
             _ownsClient = ownsClient;
         }
 
-        public async Task<UsageResponse> SendAsync2(
+        public async Task<UsageResponse> SendAsync(
             UsageRequest request,
             CancellationToken cancellationToken = default)
         {
@@ -96,7 +96,7 @@ namespace ApiClient
         {
             // Blocks the calling thread with no cancellation. GetResult rethrows the original
             // exception, not an AggregateException.
-            return SendAsync2(request).GetAwaiter().GetResult();
+            return SendAsync(request).GetAwaiter().GetResult();
         }
 
         public void Dispose()

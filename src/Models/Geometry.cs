@@ -92,7 +92,7 @@ internal struct IntPoint
 
 	public override readonly int GetHashCode()
 	{
-		return Hasher.A<long, long>(X, Y);
+		return Hasher.Combine<long, long>(X, Y);
 	}
 }
 
@@ -146,18 +146,18 @@ internal struct Point
 
 	public static bool operator ==(Point left, Point right)
 	{
-		if (FloatMath.A(left.X - right.X))
+		if (FloatMath.IsZero(left.X - right.X))
 		{
-			return FloatMath.A(left.Y - right.Y);
+			return FloatMath.IsZero(left.Y - right.Y);
 		}
 		return false;
 	}
 
 	public static bool operator !=(Point left, Point right)
 	{
-		if (FloatMath.A(left.X - right.X))
+		if (FloatMath.IsZero(left.X - right.X))
 		{
-			return !FloatMath.A(left.Y - right.Y);
+			return !FloatMath.IsZero(left.Y - right.Y);
 		}
 		return true;
 	}
@@ -180,7 +180,7 @@ internal struct Point
 
 	public override readonly int GetHashCode()
 	{
-		return Hasher.A<double, double>(X, Y);
+		return Hasher.Combine<double, double>(X, Y);
 	}
 }
 

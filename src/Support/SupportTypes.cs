@@ -7,7 +7,7 @@ namespace Support
     /// </summary>
     internal static class Tolerance
     {
-        public static bool IsZero(double value) => FloatMath.A(value);
+        public static bool IsZero(double value) => FloatMath.IsZero(value);
     }
 
     /// <summary>
@@ -15,7 +15,7 @@ namespace Support
     /// </summary>
     internal static class HashHelper
     {
-        public static int Combine<T1, T2>(T1 first, T2 second) => Hasher.A(first, second);
+        public static int Combine<T1, T2>(T1 first, T2 second) => Hasher.Combine(first, second);
     }
 
     internal sealed class ItemInfo { }

@@ -950,7 +950,7 @@ namespace DimensionArranger.AutoCAD
                     request.SetOwner(userIdentity);
                     request.SetSource(machineCode);
                     request.SetChannel(Environment.MachineName);
-                    await client.SendAsync2(request, CancellationToken.None).ConfigureAwait(false);
+                    await client.SendAsync(request, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch
                 {

@@ -2438,7 +2438,7 @@ public sealed partial class AutoCadCommands
 						usage.SetSource(productKey);
 						usage.SetChannel(Environment.MachineName);
 
-						await client.SendAsync2(
+						await client.SendAsync(
 							usage,
 							CancellationToken.None
 						).ConfigureAwait(false);
