@@ -84,7 +84,7 @@ namespace Core
                     outline = BuildRoundedOutline(line, frame, offset, from, to);
                     break;
                 default:
-                    throw new ArgumentOutOfRangeException(StringTable.GetString327(), (object)line.Orientation, (string)null);
+                    throw new ArgumentOutOfRangeException(StringTable.GetString327(), line.Orientation, null);
             }
             return outline;
         }
@@ -172,15 +172,13 @@ namespace Core
             // With a unit normal, each cap spans |offset| from its endpoint. Both caps are
             // therefore kept together or skipped together when |offset| is at most 1E-09.
             List<List<Point2d>> outlines = new List<List<Point2d>>(2);
-            List<Point2d> startOutline;
             // The start cap extends forward along the tangent and the end cap extends backward, so
             // both caps stay within the span of the line rather than beyond its ends.
-            if (TryBuildQuad(line.Start, start, Offsetting.Scale(frame.Tangent, width), out startOutline))
+            if (TryBuildQuad(line.Start, start, Offsetting.Scale(frame.Tangent, width), out List<Point2d> startOutline))
             {
                 outlines.Add(startOutline);
             }
-            List<Point2d> endOutline;
-            if (TryBuildQuad(line.End, end, Offsetting.Scale(frame.Tangent, -width), out endOutline))
+            if (TryBuildQuad(line.End, end, Offsetting.Scale(frame.Tangent, -width), out List<Point2d> endOutline))
             {
                 outlines.Add(endOutline);
             }
@@ -192,10 +190,9 @@ namespace Core
         /// <exception cref="ArgumentException">The points coincide.</exception>
         public static List<Point2d> OffsetSegmentPairOrThrow(Point2d first, Point2d second, double width)
         {
-            List<Point2d> band;
             // This turns a false result into an exception. An invalid width throws inside
             // TryBuildSegmentBand before the points are compared.
-            if (!TryBuildSegmentBand(first, second, width, out band))
+            if (!TryBuildSegmentBand(first, second, width, out List<Point2d> band))
             {
                 throw new ArgumentException(StringTable.GetString394());
             }
@@ -232,7 +229,7 @@ namespace Core
                     normal = GetOrientedNormal(frame);
                     break;
                 default:
-                    throw new ArgumentOutOfRangeException(StringTable.GetString327(), (object)line.Placement, (string)null);
+                    throw new ArgumentOutOfRangeException(StringTable.GetString327(), line.Placement, null);
             }
             return normal;
         }
@@ -248,7 +245,7 @@ namespace Core
                 case Visibility.Shown:
                     return (-width / 2.0, width / 2.0);
                 default:
-                    throw new ArgumentOutOfRangeException(StringTable.GetString327(), (object)line.Placement, (string)null);
+                    throw new ArgumentOutOfRangeException(StringTable.GetString327(), line.Placement, null);
             }
         }
         /// <summary>
@@ -430,7 +427,7 @@ namespace Core
                     direction = new Point2d(1.0, 0.0);
                     break;
                 default:
-                    throw new ArgumentOutOfRangeException(StringTable.GetString132(), (object)side, (string)null);
+                    throw new ArgumentOutOfRangeException(StringTable.GetString132(), side, null);
             }
             return direction;
         }
@@ -452,7 +449,7 @@ namespace Core
                     direction = new Point2d(1.0, 0.0);
                     break;
                 default:
-                    throw new ArgumentOutOfRangeException(StringTable.GetString396(), (object)permissions, (string)null);
+                    throw new ArgumentOutOfRangeException(StringTable.GetString396(), permissions, null);
             }
             return direction;
         }
@@ -470,9 +467,7 @@ namespace Core
         /// <param name="name">The name of the member</param>
         public static void ValidateNotNull<TValue>(TValue value, string name) where TValue : class
         {
-            // The cast to object forces a reference comparison, so an overloaded == on TValue
-            // cannot change the result.
-            if ((object)value == null)
+            if (value == null)
             {
                 throw new ArgumentNullException(name);
             }

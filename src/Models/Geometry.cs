@@ -19,8 +19,8 @@ internal struct IntPoint
 	{
 		// Rounding is half away from zero. For example, (3, -5) scaled by 0.5 gives (1.5, -2.5),
 		// which becomes (2, -3).
-		X = (long)Math.Round((double)point.X * scale, MidpointRounding.AwayFromZero);
-		Y = (long)Math.Round((double)point.Y * scale, MidpointRounding.AwayFromZero);
+		X = (long)Math.Round(point.X * scale, MidpointRounding.AwayFromZero);
+		Y = (long)Math.Round(point.Y * scale, MidpointRounding.AwayFromZero);
 	}
 
 	public IntPoint(long x, long y)
@@ -82,9 +82,8 @@ internal struct IntPoint
 
 	public override readonly bool Equals(object obj)
 	{
-		if (obj != null && obj is IntPoint)
+		if (obj is IntPoint other)
 		{
-			IntPoint other = (IntPoint)obj;
 			return this == other;
 		}
 		return false;
@@ -115,8 +114,8 @@ internal struct Point
 
 	public Point(IntPoint point, double scale)
 	{
-		X = (double)point.X * scale;
-		Y = (double)point.Y * scale;
+		X = point.X * scale;
+		Y = point.Y * scale;
 	}
 
 	public Point(Point point, double scale)
@@ -164,9 +163,8 @@ internal struct Point
 
 	public override readonly bool Equals(object obj)
 	{
-		if (obj != null && obj is Point)
+		if (obj is Point other)
 		{
-			Point other = (Point)obj;
 			return this == other;
 		}
 		return false;

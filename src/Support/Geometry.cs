@@ -176,9 +176,8 @@ namespace Support
         public readonly override bool Equals(object obj)
         {
             // Only a boxed Geometry2 can be equal. A DoublePoint with the same coordinates is not.
-            if (obj != null && obj is Geometry2)
+            if (obj is Geometry2 other)
             {
-                Geometry2 other = (Geometry2)obj;
                 return this == other;
             }
             return false;
@@ -231,8 +230,8 @@ namespace Support
         public DoublePoint(Geometry2 point, double scale)
         {
             // No rounding is applied; the products are kept as they are.
-            X = (double)point.X * scale;
-            Y = (double)point.Y * scale;
+            X = point.X * scale;
+            Y = point.Y * scale;
         }
         /// <summary>
         /// Initializes a new instance of the <see cref="DoublePoint"/> structure.
@@ -305,9 +304,8 @@ namespace Support
         /// <param name="obj">The other object.</param>
         public readonly override bool Equals(object obj)
         {
-            if (obj != null && obj is DoublePoint)
+            if (obj is DoublePoint other)
             {
-                DoublePoint other = (DoublePoint)obj;
                 return this == other;
             }
             return false;

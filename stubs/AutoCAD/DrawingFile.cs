@@ -512,7 +512,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 					case "REGION":
 					case "WIPEOUT":
 					case "IMAGE":
-						OutlinedEntity o = r.Kind == "REGION" ? new Region() : r.Kind == "WIPEOUT" ? new Wipeout() : (OutlinedEntity)new RasterImage();
+						OutlinedEntity o = r.Kind == "REGION" ? new Region() : r.Kind == "WIPEOUT" ? new Wipeout() : new RasterImage();
 						o.Outline = r.Raw("outline").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(r.ParsePoint).ToList();
 						return o;
 					default:

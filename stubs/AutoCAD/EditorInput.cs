@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.EditorInput
 				foreach (string token in answer.Split(new[] { ' ', ',', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries))
 				{
 					if (string.Equals(token, "all", StringComparison.OrdinalIgnoreCase))
-						ids.AddRange(((BlockTableRecord)db.Find(db.CurrentSpaceId)).Cast<ObjectId>());
+						ids.AddRange((BlockTableRecord)db.Find(db.CurrentSpaceId));
 					else if (long.TryParse(token, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long handle) && db.Find(handle) is Entity entity)
 						ids.Add(entity.ObjectId);
 					else

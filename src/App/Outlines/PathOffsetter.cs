@@ -381,7 +381,7 @@ internal static class ArgumentChecks
 {
 	public static void ThrowIfNull<T>(T value, string paramName) where T : class
 	{
-		if ((object)value == null)
+		if (value == null)
 		{
 			throw new ArgumentNullException(paramName);
 		}
