@@ -23,7 +23,7 @@ namespace Core
             double length = Offsetting.Length(delta);
             // Dividing by a length this small would give a huge or infinite tangent. The same
             // 1E-09 threshold is used below for caps, bands and hull turns.
-            if (length <= 1E-09)
+            if (length <= App.Outlines.Tolerances.Epsilon)
             {
                 throw new ArgumentException(StringTable.GetString328(), StringTable.GetString327());
             }
@@ -305,7 +305,7 @@ namespace Core
         {
             // An override that is NaN, infinite, negative, zero or not above 1E-09 falls back to
             // the measured line length.
-            if (!Guard.IsFinite(line.OverrideLength) || !(line.OverrideLength > 1E-09))
+            if (!Guard.IsFinite(line.OverrideLength) || !(line.OverrideLength > App.Outlines.Tolerances.Epsilon))
             {
                 return frame.Length;
             }
@@ -334,7 +334,7 @@ namespace Core
                 // A cross product at or below 1E-09 means a clockwise or nearly straight turn, so
                 // the last point is popped. Near-collinear points are therefore dropped, and the
                 // hull keeps only strict left turns in counterclockwise order.
-                while (lower.Count >= 2 && CrossProduct(Offsetting.Subtract(lower[lower.Count - 1], lower[lower.Count - 2]), Offsetting.Subtract(point, lower[lower.Count - 1])) <= 1E-09)
+                while (lower.Count >= 2 && CrossProduct(Offsetting.Subtract(lower[lower.Count - 1], lower[lower.Count - 2]), Offsetting.Subtract(point, lower[lower.Count - 1])) <= App.Outlines.Tolerances.Epsilon)
                 {
                     lower.RemoveAt(lower.Count - 1);
                 }
@@ -344,7 +344,7 @@ namespace Core
             for (int index = sorted.Count - 1; index >= 0; index--)
             {
                 Point2d point = sorted[index];
-                while (upper.Count >= 2 && CrossProduct(Offsetting.Subtract(upper[upper.Count - 1], upper[upper.Count - 2]), Offsetting.Subtract(point, upper[upper.Count - 1])) <= 1E-09)
+                while (upper.Count >= 2 && CrossProduct(Offsetting.Subtract(upper[upper.Count - 1], upper[upper.Count - 2]), Offsetting.Subtract(point, upper[upper.Count - 1])) <= App.Outlines.Tolerances.Epsilon)
                 {
                     upper.RemoveAt(upper.Count - 1);
                 }
@@ -365,7 +365,7 @@ namespace Core
         private static bool TryBuildQuad(Point2d start, Point2d end, Point2d offset, out List<Point2d> outline)
         {
             // The out list is empty rather than null when the cap is skipped.
-            if (Offsetting.Length(Offsetting.Subtract(end, start)) <= 1E-09)
+            if (Offsetting.Length(Offsetting.Subtract(end, start)) <= App.Outlines.Tolerances.Epsilon)
             {
                 outline = new List<Point2d>();
                 return false;
@@ -390,7 +390,7 @@ namespace Core
             }
             Point2d delta = Offsetting.Subtract(second, first);
             double length = Offsetting.Length(delta);
-            if (length <= 1E-09)
+            if (length <= App.Outlines.Tolerances.Epsilon)
             {
                 band = new List<Point2d>();
                 return false;

@@ -30,7 +30,7 @@ internal static class ArrangementSolver
 		// Short spans go first so they sit nearest the geometry; the handle makes the order stable.
 		var ordered = dimensions
 			.Where(dimension => new[] { dimension.Start.X, dimension.Start.Y, dimension.End.X, dimension.End.Y, dimension.CrossOffset }.All(ArgumentChecks.IsFinite)
-				&& VectorExtensions.Length(VectorExtensions.Subtract(dimension.End, dimension.Start)) > 1e-09)
+				&& VectorExtensions.Length(VectorExtensions.Subtract(dimension.End, dimension.Start)) > Tolerances.Epsilon)
 			.Select(dimension => (Dimension: dimension, Frame: PathOffsetter.ComputeFrame(dimension)))
 			.OrderBy(item => item.Frame.Length)
 			.ThenBy(item => item.Dimension.Handle, StringComparer.Ordinal)
@@ -58,7 +58,7 @@ internal static class ArrangementSolver
 				{
 					// Parallel rows compare levels; other directions compare dimension-line outlines.
 					// A crossing outline moves the row one step.
-					bool parallel = other.Out.Dot(outward) >= 1.0 - 1e-09;
+					bool parallel = other.Out.Dot(outward) >= 1.0 - Tolerances.Epsilon;
 					if (parallel
 						? Math.Min(to, other.To) - Math.Max(from, other.From) > tolerance && Math.Abs(other.Level - level) < step - tolerance
 						: box.Intersects(other.Box))
@@ -73,7 +73,7 @@ internal static class ArrangementSolver
 				level = next;
 			}
 			// An unmoved dimension gets its old offset back exactly, so a rerun changes nothing.
-			weights[dimension.Handle] = Math.Abs(offset - dimension.CrossOffset) <= 1e-09 ? dimension.CrossOffset : offset;
+			weights[dimension.Handle] = Math.Abs(offset - dimension.CrossOffset) <= Tolerances.Epsilon ? dimension.CrossOffset : offset;
 			placed.Add((outward, from, to, level, box));
 		}
 		return new RetryPlan(weights, new ResilienceOptions(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, 0));

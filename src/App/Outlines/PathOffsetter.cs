@@ -17,7 +17,7 @@ internal static class PathOffsetter
 		// Normalising divides by this length, so endpoints within 1e-09 of each other are rejected
 		// first. For example, a direction of (3, 4) has length 5 and becomes (0.6, 0.8), with
 		// perpendicular (-0.8, 0.6).
-		if (length <= 1e-09)
+		if (length <= Tolerances.Epsilon)
 		{
 			throw new ArgumentException(Messages.Messages.DQ(), Messages.Messages.Dp());
 		}
@@ -252,7 +252,7 @@ internal static class PathOffsetter
 	{
 		// Falls back to frame.Length when Extension is NaN, infinite, zero, negative or no more than
 		// 1e-09.
-		if (!ArgumentChecks.IsFinite(boundary.Extension) || !(boundary.Extension > 1e-09))
+		if (!ArgumentChecks.IsFinite(boundary.Extension) || !(boundary.Extension > Tolerances.Epsilon))
 		{
 			return frame.Length;
 		}
@@ -275,7 +275,7 @@ internal static class PathOffsetter
 			// This is a monotone chain. A point is popped unless it makes a strict left turn above
 			// 1e-09, so collinear and nearly collinear points are dropped. The result runs
 			// counterclockwise in the (X, Y) plane, starting at the point with the smallest X.
-			while (lower.Count >= 2 && Cross(VectorExtensions.Subtract(lower[^1], lower[^2]), VectorExtensions.Subtract(point, lower[^1])) <= 1e-09)
+			while (lower.Count >= 2 && Cross(VectorExtensions.Subtract(lower[^1], lower[^2]), VectorExtensions.Subtract(point, lower[^1])) <= Tolerances.Epsilon)
 			{
 				lower.RemoveAt(lower.Count - 1);
 			}
@@ -285,7 +285,7 @@ internal static class PathOffsetter
 		for (int index = sorted.Count - 1; index >= 0; index--)
 		{
 			PlanarPoint point = sorted[index];
-			while (upper.Count >= 2 && Cross(VectorExtensions.Subtract(upper[^1], upper[^2]), VectorExtensions.Subtract(point, upper[^1])) <= 1e-09)
+			while (upper.Count >= 2 && Cross(VectorExtensions.Subtract(upper[^1], upper[^2]), VectorExtensions.Subtract(point, upper[^1])) <= Tolerances.Epsilon)
 			{
 				upper.RemoveAt(upper.Count - 1);
 			}
@@ -307,7 +307,7 @@ internal static class PathOffsetter
 
 	private static bool TryBuildQuad(PlanarPoint start, PlanarPoint end, PlanarPoint extent, out List<PlanarPoint> quad)
 	{
-		if (VectorExtensions.Length(VectorExtensions.Subtract(end, start)) <= 1e-09)
+		if (VectorExtensions.Length(VectorExtensions.Subtract(end, start)) <= Tolerances.Epsilon)
 		{
 			quad = new List<PlanarPoint>();
 			return false;
@@ -333,7 +333,7 @@ internal static class PathOffsetter
 		}
 		PlanarPoint direction = VectorExtensions.Subtract(end, start);
 		double length = VectorExtensions.Length(direction);
-		if (length <= 1e-09)
+		if (length <= Tolerances.Epsilon)
 		{
 			quad = new List<PlanarPoint>();
 			return false;

@@ -175,7 +175,7 @@ namespace App.Outlines
             // to keep sub-tick precision. At a 3 MHz frequency a 1-tick gap gives 10,000,000 /
             // 3,000,000 = 3.33, rounded to 3. The product stays in range only while the raw gap is
             // below Int64.MaxValue / 10,000,000, about 9.2e11 raw ticks.
-            Int64 m_ticks = (Stopwatch.GetTimestamp() - start) * 10000000L;
+            Int64 m_ticks = (Stopwatch.GetTimestamp() - start) * TimeSpan.TicksPerSecond;
             return (Int64)Math.Round(m_ticks / (Double)Stopwatch.Frequency, MidpointRounding.AwayFromZero);
         }
 

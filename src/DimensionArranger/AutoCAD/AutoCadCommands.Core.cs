@@ -453,7 +453,7 @@ namespace DimensionArranger.AutoCAD
         {
             // Coordinates within 1e-9 of zero are stored as exactly 0, so values like -0 or 1e-12
             // do not appear.
-            double normalized = Math.Abs(coordinate) <= 0.000000001 ? 0d : coordinate;
+            double normalized = Math.Abs(coordinate) <= App.Outlines.Tolerances.Epsilon ? 0d : coordinate;
             if (useXAxis)
             {
                 // In an X-axis group, First is the lowest-Y point and Last is the highest-Y point,
@@ -651,7 +651,7 @@ namespace DimensionArranger.AutoCAD
                     dimension.RecomputeDimensionBlock(true);
                     dimension.RecordGraphicsModified(true);
 
-                    if (Math.Abs(dimensionLine - line.Offset) <= 0.000000001)
+                    if (Math.Abs(dimensionLine - line.Offset) <= App.Outlines.Tolerances.Epsilon)
                     {
                         unchangedCount++;
                     }
@@ -1125,7 +1125,7 @@ namespace DimensionArranger.AutoCAD
             double length = Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
             // A zero-length line has no direction. The start point is returned rather than
             // dividing by zero, so the requested offset has no effect here.
-            if (length <= 0.000000001)
+            if (length <= App.Outlines.Tolerances.Epsilon)
             {
                 return new Point3d(line.Start.X, line.Start.Y, elevation);
             }

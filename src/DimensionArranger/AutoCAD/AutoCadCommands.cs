@@ -245,7 +245,7 @@ public sealed partial class AutoCadCommands
 
 				// A dimension counts as skipped when its arranged offset is within 1e-9 of its old
 				// offset. It is still written and recomputed, only counted differently.
-				if (Math.Abs(arrangedOffset - geometry.CrossOffset) <= 0.000000001)
+				if (Math.Abs(arrangedOffset - geometry.CrossOffset) <= Tolerances.Epsilon)
 				{
 					skipped++;
 				}
@@ -1570,7 +1570,7 @@ public sealed partial class AutoCadCommands
 	{
 		// Positions within 1e-9 of zero become exactly 0.0, so a stray negative zero or rounding
 		// noise does not show up as a separate position.
-		double normalizedPosition = Math.Abs(position) <= 0.000000001 ? 0.0 : position;
+		double normalizedPosition = Math.Abs(position) <= Tolerances.Epsilon ? 0.0 : position;
 
 		if (groupByX)
 		{
@@ -1933,7 +1933,7 @@ public sealed partial class AutoCadCommands
 
 				autoCadDimension.RecordGraphicsModified(true);
 
-				if (Math.Abs(arrangedOffset - geometry.CrossOffset) <= 0.000000001)
+				if (Math.Abs(arrangedOffset - geometry.CrossOffset) <= Tolerances.Epsilon)
 				{
 					skipped++;
 				}
@@ -2734,7 +2734,7 @@ public sealed partial class AutoCadCommands
 		double length = Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
 
 		// A segment of near-zero length has no normal, so the start point is returned unchanged.
-		if (length <= 0.000000001)
+		if (length <= Tolerances.Epsilon)
 		{
 			return new Point3d(dimension.Start.X, dimension.Start.Y, z);
 		}
