@@ -1,4 +1,4 @@
-// Second names: one type serves both the 001 and the 002 name.
+// Other names the code gives these types.
 global using PlanarPoint = Core.Point2d;
 global using Frame = Core.EdgeFrame;
 global using DimensionConstraint = App.Outlines.DimensionGeometry;

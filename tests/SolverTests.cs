@@ -4,7 +4,7 @@ using PlanarPoint = Core.Point2d;
 
 namespace Tests;
 
-// The rules of ArrangementSolver, on the rectangle (0,0)-(100,50) of notes/solver.md.
+// The rules of ArrangementSolver, on the rectangle (0,0)-(100,50).
 public class SolverTests
 {
 	private static readonly List<List<PlanarPoint>> Rectangle =

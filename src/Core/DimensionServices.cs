@@ -12,7 +12,8 @@ namespace Core
     using Messages = DimensionArranger.AutoCAD.Messages;
 
     /// <summary>
-    /// The 002 settings view; every member hands on to the wrapped <see cref="ArrangementSettings"/>.
+    /// The settings as the Core code names them; every member reads or writes the wrapped
+    /// <see cref="ArrangementSettings"/>.
     /// </summary>
     internal sealed class DimensionSettings(ArrangementSettings settings)
     {
@@ -53,7 +54,7 @@ namespace Core
     }
 
     /// <summary>
-    /// The 002 view of an <see cref="ArrangedDimensionCalculator"/>, read slot by slot.
+    /// The parameters of an <see cref="ArrangedDimensionCalculator"/> as the Core code names them.
     /// </summary>
     internal sealed class ArrangeOptions(ArrangedDimensionCalculator calculator)
     {
@@ -93,7 +94,7 @@ namespace Core
     }
 
     /// <summary>
-    /// Hands on to <see cref="EntityOutliner"/> and converts its result.
+    /// Collects through <see cref="EntityOutliner"/> and converts its result.
     /// </summary>
     internal sealed class DimensionCollector
     {
@@ -119,7 +120,7 @@ namespace Core
     }
 
     /// <summary>
-    /// Hands on to <see cref="ArrangementSolver"/>.
+    /// Arranges through <see cref="ArrangementSolver"/>.
     /// </summary>
     internal static class ArrangeEngine
     {
@@ -128,7 +129,7 @@ namespace Core
     }
 
     /// <summary>
-    /// Readable constants of the 002 forms, handed on to <see cref="Messages"/>.
+    /// The zero layer name and the progress dialog texts, read from <see cref="Messages"/>.
     /// </summary>
     internal static class CadConstants
     {

@@ -9,8 +9,8 @@ using Support;
 namespace Core
 {
     /// <summary>
-    /// The 002 view of a dimension record; it converts to and from <see cref="DimensionGeometry"/>
-    /// slot by slot.
+    /// A dimension record as the Core code names it; it converts to and from
+    /// <see cref="DimensionGeometry"/> member by member.
     /// </summary>
     internal sealed record DimensionLine(string Label, Point2d Start, Point2d End, double Offset, double Spacing, Direction Direction, Visibility Visibility, double Rotation)
     {

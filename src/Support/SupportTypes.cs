@@ -3,7 +3,7 @@ namespace Support
     internal enum Size { Small, Medium, Large, Huge }
 
     /// <summary>
-    /// Hands on to <see cref="FloatMath"/>.
+    /// The same test as <see cref="FloatMath.IsZero"/>.
     /// </summary>
     internal static class Tolerance
     {
@@ -11,7 +11,7 @@ namespace Support
     }
 
     /// <summary>
-    /// Hands on to <see cref="Hasher"/>.
+    /// The same hash as <see cref="Hasher.Combine"/>.
     /// </summary>
     internal static class HashHelper
     {
