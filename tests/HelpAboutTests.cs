@@ -11,7 +11,7 @@ using Messages = DimensionArranger.AutoCAD.Messages;
 // DIMARRANGEHELP and DIMARRANGEABOUT: the files shipped beside the plug-in and the about dialog.
 public class HelpAboutTests
 {
-	private static readonly string Beside = Path.GetDirectoryName(typeof(AutoCadCommands).Assembly.Location);
+	private static readonly string PluginFolder = Path.GetDirectoryName(typeof(AutoCadCommands).Assembly.Location);
 
 	[Fact]
 	public void HelpOpensTheShippedPageThroughTheShell()
@@ -25,7 +25,7 @@ public class HelpAboutTests
 	[Fact]
 	public void MissingHelpPagePrintsHelpNotFoundWithItsPath()
 	{
-		string help = Path.Combine(Beside, Messages.HelpFileName);
+		string help = Path.Combine(PluginFolder, Messages.HelpFileName);
 		File.Move(help, help + ".away");
 		try
 		{
@@ -65,11 +65,11 @@ public class HelpAboutTests
 			Messages.ProductName, Messages.LicensedTo,
 			Messages.WebsiteText + " " + Messages.WebsiteUrl,
 			Messages.SupportLinkText + " " + Messages.SupportMailto,
-			Messages.PrivacyPolicy + " " + Path.Combine(Beside, Messages.PrivacyPolicyFileName),
-			Messages.ThirdPartyNotices + " " + Path.Combine(Beside, Messages.ThirdPartyNoticesFileName),
+			Messages.PrivacyPolicy + " " + Path.Combine(PluginFolder, Messages.PrivacyPolicyFileName),
+			Messages.ThirdPartyNotices + " " + Path.Combine(PluginFolder, Messages.ThirdPartyNoticesFileName),
 			"logo",
 		}, rows);
-		Assert.True(File.Exists(Path.Combine(Beside, Messages.PrivacyPolicyFileName)) && File.Exists(Path.Combine(Beside, Messages.ThirdPartyNoticesFileName)));
+		Assert.True(File.Exists(Path.Combine(PluginFolder, Messages.PrivacyPolicyFileName)) && File.Exists(Path.Combine(PluginFolder, Messages.ThirdPartyNoticesFileName)));
 		// The notices link opens through the shell, or its own failure is printed with the reason.
 		Assert.StartsWith(Messages.AboutHeader, output);
 		string opened = output.Substring(Messages.AboutHeader.Length);
